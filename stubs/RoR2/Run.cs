@@ -1,0 +1,236 @@
+// Stand-in for the game's run end, difficulties and achievements: Run.onClientGameOverGlobal with its report,
+// DifficultyIndex/Catalog/Def, BaseAchievement and the per-survivor clear achievement.
+using System;
+using System.Collections.Generic;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace RoR2
+{
+    public enum DifficultyIndex
+    {
+        Invalid = -1, Easy, Normal, Hard,
+        Eclipse1, Eclipse2, Eclipse3, Eclipse4, Eclipse5, Eclipse6, Eclipse7, Eclipse8,
+        Count,
+    }
+
+    public class DifficultyDef
+    {
+        public float scalingValue;
+        public bool countsAsHardMode;
+        public string nameToken;
+        public DifficultyDef(float scalingValue, string nameToken, bool countsAsHardMode)
+        {
+            this.scalingValue = scalingValue; this.nameToken = nameToken; this.countsAsHardMode = countsAsHardMode;
+        }
+    }
+
+    public static class DifficultyCatalog
+    {
+        internal static readonly Dictionary<DifficultyIndex, DifficultyDef> defs = new Dictionary<DifficultyIndex, DifficultyDef>();
+        public static DifficultyDef GetDifficultyDef(DifficultyIndex index) => defs.TryGetValue(index, out var d) ? d : null;
+    }
+
+    public class GameEndingDef : ScriptableObject
+    {
+        public bool isWin;
+    }
+
+    public class RuleBook
+    {
+        internal DifficultyIndex difficulty;
+        public DifficultyIndex FindDifficulty() => difficulty;
+    }
+
+    public class RunReport
+    {
+        public GameEndingDef gameEnding;
+        public RuleBook ruleBook = new RuleBook();
+    }
+
+    public partial class Run : MonoBehaviour
+    {
+        public static event Action<Run, RunReport> onClientGameOverGlobal;
+        internal static void GameOver(Run run, RunReport report) => onClientGameOverGlobal?.Invoke(run, report);
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class RegisterAchievementAttribute : Attribute
+    {
+        public readonly string identifier, unlockableRewardIdentifier, prerequisiteAchievementIdentifier;
+        public readonly uint lunarCoinReward;
+        public readonly Type serverTrackerType;
+        public RegisterAchievementAttribute(string identifier, string unlockableRewardIdentifier, string prerequisiteAchievementIdentifier, uint lunarCoinReward, Type serverTrackerType = null)
+        {
+            this.identifier = identifier; this.unlockableRewardIdentifier = unlockableRewardIdentifier;
+            this.prerequisiteAchievementIdentifier = prerequisiteAchievementIdentifier; this.lunarCoinReward = lunarCoinReward; this.serverTrackerType = serverTrackerType;
+        }
+    }
+}
+
+namespace RoR2.Achievements
+{
+    public abstract class BaseAchievement
+    {
+        internal Action grant;
+        public virtual BodyIndex LookUpRequiredBodyIndex() => BodyIndex.None;
+        public virtual void OnInstall() { }
+        public virtual void OnUninstall() { }
+        public virtual void OnBodyRequirementMet() { }
+        public virtual void OnBodyRequirementBroken() { }
+        public void Grant() => grant?.Invoke();
+    }
+
+    public abstract class BaseServerAchievement
+    {
+        internal BaseAchievement achievement;
+        public virtual void OnInstall() { }
+        public virtual void OnUninstall() { }
+        protected void Grant() => achievement?.Grant();
+    }
+
+    public abstract class BasePerSurvivorClearUltimaAchievement : BaseAchievement { }
+
+    public abstract class BasePerSurvivorClearUltimaServerAchievement : BaseServerAchievement { }
+}
+
+namespace RoR2
+{
+    // A run as the game starts one for the local player: a flat stage, the chosen survivor's body under a player
+    // master, the local user, a camera rig and a HUD; enemies spawned by body name. The player's keys come from
+    // the host through Press/Release, aim and move.
+    public partial class Run
+    {
+        public static Run instance { get; private set; }
+
+        public CharacterMaster playerMaster { get; private set; }
+        public CharacterBody playerBody => playerMaster ? playerMaster.GetBody() : null;
+        public LocalUser localUser { get; private set; }
+        public readonly List<CharacterMaster> enemies = new List<CharacterMaster>();
+        public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
+        public Vector3 aimDirection = Vector3.forward;
+        public Vector3 moveVector;
+        private readonly HashSet<string> held = new HashSet<string>();
+
+        public static Run Begin(SurvivorDef survivor, int skinIndex = 0)
+        {
+            var go = new GameObject("Run");
+            var run = go.AddComponent<Run>();
+            instance = run;
+
+            var ground = new GameObject("Ground");
+            ground.layer = LayerIndex.world.intVal;
+            ground.transform.position = new Vector3(0f, -0.5f, 0f);
+            ground.AddComponent<BoxCollider>().size = new Vector3(2000f, 1f, 2000f);
+
+            run.localUser = new LocalUser();
+            LocalUserManager.users.Clear();
+            LocalUserManager.users.Add(run.localUser);
+
+            var masterObject = new GameObject("PlayerMaster");
+            run.playerMaster = masterObject.AddComponent<CharacterMaster>();
+            run.playerMaster.bodyPrefab = survivor.bodyPrefab;
+            run.playerMaster.teamIndex = TeamIndex.Player;
+            run.playerMaster.playerControlled = true;
+            run.localUser.cachedMaster = run.playerMaster;
+            var body = run.playerMaster.SpawnBody(new Vector3(0f, 0.91f, 0f), Quaternion.identity);
+            var model = body.modelLocator ? body.modelLocator.modelTransform : null;
+            var skins = model ? model.GetComponent<ModelSkinController>() : null;
+            if (skins) skins.ApplySkin(skinIndex);
+
+            var rig = new GameObject("CameraRig");
+            var cam = new GameObject("SceneCamera");
+            cam.transform.SetParent(rig.transform, false);
+            var controller = rig.AddComponent<CameraRigController>();
+            controller.sceneCam = cam.AddComponent<Camera>();
+            controller.target = body.gameObject;
+            controller.localUserViewer = run.localUser;
+            var sprint = new GameObject("SprintingParticles");
+            sprint.transform.SetParent(cam.transform, false);
+            controller.sprintingParticleSystem = sprint.AddComponent<ParticleSystem>();
+
+            run.BuildHud(body, controller);
+            Debug.Log("run started as " + body.name + " (" + Language.GetString(body.baseNameToken) + ")");
+            return run;
+        }
+
+        // The HUD: a screen-space canvas whose main container holds the four skill icons, bottom right.
+        private void BuildHud(CharacterBody body, CameraRigController rig)
+        {
+            var root = new GameObject("HUDSimple");
+            var canvasObject = UI(root.transform, "Canvas", new Rect(0f, 0f, Screen.width, Screen.height));
+            canvasObject.gameObject.AddComponent<Canvas>();
+            var main = UI(canvasObject, "MainContainer", new Rect(0f, 0f, Screen.width, Screen.height));
+            main.gameObject.AddComponent<CanvasGroup>();
+            var hud = root.AddComponent<UI.HUD>();
+            hud.targetBodyObject = body.gameObject;
+            hud.mainContainer = main.gameObject;
+            hud.cameraRigController = rig;
+            var sl = body.skillLocator;
+            hud.skillIcons = new UI.SkillIcon[4];
+            for (int i = 0; i < 4; i++)
+            {
+                var icon = UI(main, "Skill" + (i + 1), new Rect(1500f + i * 90f, 40f, 80f, 80f)).gameObject.AddComponent<UI.SkillIcon>();
+                icon.targetSkill = sl ? sl.GetSkill((SkillSlot)i) : null;
+                hud.skillIcons[i] = icon;
+            }
+        }
+
+        private static RectTransform UI(Transform parent, string name, Rect rect)
+        {
+            var go = new GameObject(name);
+            var rt = go.ReplaceTransform<RectTransform>();
+            rt.rect = rect;
+            rt.SetParent(parent, false);
+            return rt;
+        }
+
+        public void Press(string button) => held.Add(button);
+        public void Release(string button) => held.Remove(button);
+
+        // The player's controller: pushes the held buttons, aim and movement into the body's input bank.
+        private void Update()
+        {
+            var body = playerBody;
+            var input = body ? body.inputBank : null;
+            if (!input) return;
+            input.aimDirection = aimDirection;
+            input.moveVector = moveVector;
+            input.skill1.PushState(held.Contains("primary"));
+            input.skill2.PushState(held.Contains("secondary"));
+            input.skill3.PushState(held.Contains("utility"));
+            input.skill4.PushState(held.Contains("special"));
+            input.jump.PushState(held.Contains("jump"));
+        }
+
+        public CharacterBody SpawnEnemy(string bodyName, Vector3 position)
+        {
+            var masterPrefab = MasterCatalog.FindMasterPrefab(bodyName.Replace("Body", "Master"));
+            if (!masterPrefab) return null;
+            var master = UnityEngine.Object.Instantiate(masterPrefab).GetComponent<CharacterMaster>();
+            master.teamIndex = TeamIndex.Monster;
+            enemies.Add(master);
+            return master.SpawnBody(position, Quaternion.identity);
+        }
+
+        public static GameObject Block(Vector3 center, Vector3 size)
+        {
+            var go = new GameObject("Block");
+            go.layer = LayerIndex.world.intVal;
+            go.transform.position = center;
+            go.AddComponent<BoxCollider>().size = size;
+            return go;
+        }
+
+        // The game's ending of the run, won or lost, on a difficulty.
+        public void End(bool win, DifficultyIndex difficulty)
+        {
+            var ending = ScriptableObject.CreateInstance<GameEndingDef>();
+            ending.isWin = win;
+            var report = new RunReport { gameEnding = ending };
+            report.ruleBook.difficulty = difficulty;
+            Debug.Log("run over: " + (win ? "win" : "loss") + " on " + difficulty);
+            GameOver(this, report);
+        }
+    }
+}
