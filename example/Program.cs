@@ -26,6 +26,7 @@ internal static class Program
 
         Chainloader.Provide(R2API.R2API.PluginGUID, R2API.PrefabAPI.PluginGUID, R2API.RecalculateStatsAPI.PluginGUID, R2API.LanguageAPI.PluginGUID);
         Chainloader.Start(game);
+        LocalUserManager.AddUser(Path.Combine(game, "UserProfiles", "profile.txt"));
         ContentManager.LoadContent();
         CharacterSelect();
 

@@ -129,8 +129,32 @@ namespace RoR2
         }
     }
 
+    // The player's saved profile: the unlockables earned so far, one name a line in a plain file.
+    public class UserProfile
+    {
+        private readonly string path;
+        private readonly HashSet<string> unlocks = new HashSet<string>();
+
+        public UserProfile(string path)
+        {
+            this.path = path;
+            if (System.IO.File.Exists(path)) unlocks.UnionWith(System.IO.File.ReadAllLines(path));
+        }
+
+        public bool HasUnlockable(UnlockableDef def) => !def || unlocks.Contains(def.cachedName);
+
+        public void GrantUnlockable(UnlockableDef def)
+        {
+            if (!def || !unlocks.Add(def.cachedName)) return;
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+            System.IO.File.WriteAllLines(path, unlocks);
+            Debug.Show("Unlock", def.cachedName);
+        }
+    }
+
     public class LocalUser
     {
+        public UserProfile userProfile;
         public bool isUIFocused;
         public CharacterMaster cachedMaster;
         public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
@@ -140,6 +164,14 @@ namespace RoR2
     {
         internal static readonly List<LocalUser> users = new List<LocalUser>();
         public static LocalUser GetFirstLocalUser() => users.Count > 0 ? users[0] : null;
+
+        // The game signs the player in at start with the profile saved under its folder.
+        public static LocalUser AddUser(string profilePath)
+        {
+            var user = new LocalUser { userProfile = new UserProfile(profilePath) };
+            users.Add(user);
+            return user;
+        }
     }
 
     public static class PauseManager

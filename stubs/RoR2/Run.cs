@@ -123,9 +123,7 @@ namespace RoR2
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
             ground.AddComponent<BoxCollider>().size = new Vector3(2000f, 1f, 2000f);
 
-            run.localUser = new LocalUser();
-            LocalUserManager.users.Clear();
-            LocalUserManager.users.Add(run.localUser);
+            run.localUser = LocalUserManager.GetFirstLocalUser();
 
             var masterObject = new GameObject("PlayerMaster");
             run.playerMaster = masterObject.AddComponent<CharacterMaster>();

@@ -25,6 +25,8 @@ namespace RoR2
             new EnemySpec { name = "BeetleQueen2Body", health = 5000f, speed = 4f, champion = true },
             new EnemySpec { name = "BrotherBody", health = 4000f, speed = 9f, boss = true },
             new EnemySpec { name = "FalseSonBossBodyBrokenLunarShard", health = 6000f, speed = 8f, boss = true, champion = true },
+            // The stand-in's final boss: its death is the clear that per-survivor clear achievements wait for.
+            new EnemySpec { name = "DoorGuardianBody", health = 8000f, speed = 6f, boss = true, champion = true },
         };
 
         private static bool built;
