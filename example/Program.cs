@@ -101,7 +101,7 @@ internal static class Program
                 break;
             case "block": Run.Block(V(w, 1), V(w, 4)); Console.WriteLine("block at " + V(w, 1) + " size " + V(w, 4)); break;
             case "tp": body.transform.position = V(w, 1); body.characterMotor.velocity = Vector3.zero; break;
-            case "aim": run.aimDirection = (V(w, 1) - body.aimOrigin).normalized; break;
+            case "aim": run.aimPoint = V(w, 1); break;
             case "move": run.moveVector = V(w, 1); break;
             case "press":
             case "release":

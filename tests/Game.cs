@@ -41,3 +41,29 @@ namespace LuffyMod.Tests
         }
     }
 }
+
+namespace LuffyMod.Tests
+{
+    using System.Collections.Generic;
+    using System.Globalization;
+    using System.Text.RegularExpressions;
+
+    // Reading the start's output.
+    internal static class Output
+    {
+        // The damage each hit dealt to bodies whose name starts with `victim`.
+        public static List<float> Damage(string output, string victim, string attacker = "LuffyBody") =>
+            Regex.Matches(output, @"\[Damage\] " + attacker + @"\S* -> " + victim + @"\S*: ([\d.]+)")
+                .Select(m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToList();
+
+        // The position status printed for a body ("Luffy" or "enemy NAME"), the n-th time.
+        public static (float x, float y, float z) Position(string output, string who, int n = 0)
+        {
+            var m = Regex.Matches(output, Regex.Escape(who) + @"\S* at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)")[n];
+            float F(int i) => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture);
+            return (F(1), F(2), F(3));
+        }
+
+        public static int Count(string output, string text) => Regex.Matches(output, Regex.Escape(text)).Count;
+    }
+}

@@ -201,7 +201,12 @@ namespace RoR2
         public void Fire()
         {
             Vector3 dir = aimVector.normalized;
-            var hits = Physics.Cast(origin, dir, radius, maxDistance, hitMask, queryTriggerInteraction).OrderBy(h => h.distance);
+            // Smart collision: a thin ray against the world, the bullet's radius against entities.
+            IEnumerable<RaycastHit> hits = smartCollision && radius > 0f
+                ? Physics.Cast(origin, dir, 0f, maxDistance, hitMask & LayerIndex.world.mask, queryTriggerInteraction)
+                    .Concat(Physics.Cast(origin, dir, radius, maxDistance, hitMask & ~LayerIndex.world.mask, queryTriggerInteraction))
+                : Physics.Cast(origin, dir, radius, maxDistance, hitMask, queryTriggerInteraction);
+            hits = hits.OrderBy(h => h.distance).ToList();
             foreach (var h in hits)
             {
                 var hurt = h.collider.GetComponent<HurtBox>();

@@ -86,6 +86,7 @@ namespace RoR2
                 bool above = bmin.x < max.x && bmax.x > min.x && bmin.z < max.z && bmax.z > min.z;
                 if (above && bmin.y >= max.y - 0.02f && bmin.y <= max.y + 0.05f && velocity.y <= 0.01f && Motor.mustUngroundTime <= 0f)
                 {
+                    transform.position += Vector3.up * (max.y - bmin.y);
                     grounded = true;
                     continue;
                 }

@@ -108,7 +108,8 @@ namespace RoR2
         public LocalUser localUser { get; private set; }
         public readonly List<CharacterMaster> enemies = new List<CharacterMaster>();
         public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
-        public Vector3 aimDirection = Vector3.forward;
+        // The point the player keeps the crosshair on.
+        public Vector3 aimPoint = new Vector3(0f, 1.4f, 100f);
         public Vector3 moveVector;
         private readonly HashSet<string> held = new HashSet<string>();
 
@@ -192,7 +193,7 @@ namespace RoR2
             var body = playerBody;
             var input = body ? body.inputBank : null;
             if (!input) return;
-            input.aimDirection = aimDirection;
+            input.aimDirection = aimPoint - body.aimOrigin;
             input.moveVector = moveVector;
             input.skill1.PushState(held.Contains("primary"));
             input.skill2.PushState(held.Contains("secondary"));
