@@ -134,7 +134,7 @@ internal static class Program
             case "monsoon": return DifficultyIndex.Hard;
             case "inferno": return VanillaContent.Inferno;
             default:
-                if (name.StartsWith("eclipse") && int.TryParse(name.Substring(7), out int n)) return DifficultyIndex.Eclipse1 + n - 1;
+                if (name.StartsWith("eclipse") && int.TryParse(name.Substring(7), out int n) && n >= 1 && n <= 8) return DifficultyIndex.Eclipse1 + n - 1;
                 throw new ArgumentException("unknown difficulty " + name);
         }
     }

@@ -24,6 +24,7 @@ namespace LuffyMod.Tests
             var log = new List<string>();
             ManualLogSource.listener = log.Add;
             VanillaContent.Build();
+            var loader = Addressables.catalog["RoR2/Base/Loader/LoaderBody.prefab"];
             Addressables.catalog.Remove("RoR2/Base/Loader/LoaderBody.prefab");
             string game = Path.Combine(Path.GetTempPath(), "luffy-host-" + Guid.NewGuid().ToString("N"));
             string plugins = Path.Combine(game, "BepInEx", "plugins", "LuffyMod");
@@ -39,6 +40,8 @@ namespace LuffyMod.Tests
             Assert.DoesNotContain(SurvivorCatalog.orderedSurvivorDefs, s => s.cachedName == "Luffy");
             Assert.Contains(log, l => l.Contains("Chainloader startup complete"));
             Directory.Delete(game, true);
+            // Later host tests load the game with the Loader.
+            Addressables.catalog["RoR2/Base/Loader/LoaderBody.prefab"] = loader;
         }
     }
 }

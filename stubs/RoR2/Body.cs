@@ -205,6 +205,7 @@ namespace RoR2
             var team = go.GetComponent<TeamComponent>();
             if (team) team.teamIndex = teamIndex;
             body.RecalculateStats();
+            if (playerControlled) AchievementManager.UpdateBodyRequirements();
             return body;
         }
     }
@@ -260,6 +261,7 @@ namespace RoR2
             var deathBehavior = GetComponent<CharacterDeathBehavior>();
             if (deathBehavior) deathBehavior.OnDeath();
             GlobalEventManager.CharacterDeath(report);
+            if (body && body.isPlayerControlled) AchievementManager.UpdateBodyRequirements();
             var model = body && body.modelLocator ? body.modelLocator.modelTransform : null;
             var ragdoll = model ? model.GetComponent<RagdollController>() : null;
             if (ragdoll) ragdoll.BeginRagdoll(report.damageInfo.force);

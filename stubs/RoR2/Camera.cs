@@ -170,6 +170,7 @@ namespace RoR2
         {
             var user = new LocalUser { userProfile = new UserProfile(profilePath) };
             users.Add(user);
+            AchievementManager.OnUserSignedIn(user);
             return user;
         }
     }

@@ -96,6 +96,7 @@ namespace RoR2.ContentManagement
                     + args.output.skillDefs.Count + " skills, " + args.output.buffDefs.Count + " buffs, " + args.output.unlockableDefs.Count + " unlockables");
             }
             Catalogs.Build(allLoadedContentPacks);
+            AchievementManager.OnContentLoaded();
         }
 
         private static void Drain(IEnumerator e)

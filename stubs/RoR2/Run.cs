@@ -1,7 +1,6 @@
-// Stand-in for the game's run end, difficulties and achievements: Run.onClientGameOverGlobal with its report,
-// DifficultyIndex/Catalog/Def, BaseAchievement and the per-survivor clear achievement.
+// Stand-in for the game's run: its start as the local player, its end (Run.onClientGameOverGlobal with its
+// report) and the difficulties (DifficultyIndex/Catalog/Def).
 using System;
-using System.Collections.Generic;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -53,45 +52,6 @@ namespace RoR2
         public static event Action<Run, RunReport> onClientGameOverGlobal;
         internal static void GameOver(Run run, RunReport report) => onClientGameOverGlobal?.Invoke(run, report);
     }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public class RegisterAchievementAttribute : Attribute
-    {
-        public readonly string identifier, unlockableRewardIdentifier, prerequisiteAchievementIdentifier;
-        public readonly uint lunarCoinReward;
-        public readonly Type serverTrackerType;
-        public RegisterAchievementAttribute(string identifier, string unlockableRewardIdentifier, string prerequisiteAchievementIdentifier, uint lunarCoinReward, Type serverTrackerType = null)
-        {
-            this.identifier = identifier; this.unlockableRewardIdentifier = unlockableRewardIdentifier;
-            this.prerequisiteAchievementIdentifier = prerequisiteAchievementIdentifier; this.lunarCoinReward = lunarCoinReward; this.serverTrackerType = serverTrackerType;
-        }
-    }
-}
-
-namespace RoR2.Achievements
-{
-    public abstract class BaseAchievement
-    {
-        internal Action grant;
-        public virtual BodyIndex LookUpRequiredBodyIndex() => BodyIndex.None;
-        public virtual void OnInstall() { }
-        public virtual void OnUninstall() { }
-        public virtual void OnBodyRequirementMet() { }
-        public virtual void OnBodyRequirementBroken() { }
-        public void Grant() => grant?.Invoke();
-    }
-
-    public abstract class BaseServerAchievement
-    {
-        internal BaseAchievement achievement;
-        public virtual void OnInstall() { }
-        public virtual void OnUninstall() { }
-        protected void Grant() => achievement?.Grant();
-    }
-
-    public abstract class BasePerSurvivorClearUltimaAchievement : BaseAchievement { }
-
-    public abstract class BasePerSurvivorClearUltimaServerAchievement : BaseServerAchievement { }
 }
 
 namespace RoR2
@@ -227,8 +187,11 @@ namespace RoR2
             ending.isWin = win;
             var report = new RunReport { gameEnding = ending };
             report.ruleBook.difficulty = difficulty;
-            Debug.Log("run over: " + (win ? "win" : "loss") + " on " + difficulty);
+            Debug.Log("run over: " + (win ? "win" : "loss") + " on " + DifficultyCatalog.GetDifficultyDef(difficulty)?.nameToken);
             GameOver(this, report);
+            // The run is over: the player plays no body any more.
+            localUser.cachedMaster = null;
+            AchievementManager.UpdateBodyRequirements();
         }
     }
 }
