@@ -19,6 +19,9 @@ internal static class Program
 
     private static int Main(string[] args)
     {
+        // As Windows does, a native library a plug-in imports is also looked for beside the program (the winmm stand-in).
+        System.Runtime.Loader.AssemblyLoadContext.Default.ResolvingUnmanagedDll += (assembly, name) =>
+            System.Runtime.InteropServices.NativeLibrary.TryLoad(Path.Combine(AppContext.BaseDirectory, "lib" + name + ".so"), out IntPtr lib) ? lib : IntPtr.Zero;
         string game = Path.GetFullPath(args.Length > 0 ? args[0] : "game");
         string plugins = Path.Combine(game, "BepInEx", "plugins", "LuffyMod");
         CopyDir(Path.Combine(AppContext.BaseDirectory, "plugin"), plugins);

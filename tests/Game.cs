@@ -12,10 +12,12 @@ namespace LuffyMod.Tests
 
         public string ConfigPath => Path.Combine(Dir, "BepInEx", "config", "com.cytatec.LuffyMod.cfg");
         public string PluginDir => Path.Combine(Dir, "BepInEx", "plugins", "LuffyMod");
+        // The folder of the start (Example.dll) and what it ships.
+        public string ProgramDir = AppContext.BaseDirectory;
 
         public string Play(params string[] commands)
         {
-            var psi = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Example.dll") + "\" \"" + Dir + "\"")
+            var psi = new ProcessStartInfo("dotnet", "\"" + Path.Combine(ProgramDir, "Example.dll") + "\" \"" + Dir + "\"")
             {
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
             };
