@@ -1,12 +1,6 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using BepInEx.Bootstrap;
-using LuffyMod.Survivor;
-using RoR2;
-using RoR2.ContentManagement;
-using UnityEngine;
 using Xunit;
 
 namespace LuffyMod.Tests
@@ -39,35 +33,6 @@ namespace LuffyMod.Tests
             Assert.Equal(2, Regex.Matches(output, Regex.Escape("[Achievement]")).Count);
             Assert.Contains("[Unlock] Skins.LuffyMod.PrimeMeridian", output);
             Assert.Contains("[Unlock] Skins.LuffyMod.MementoMori", output);
-        }
-    }
-
-    // Runs after MissingLoaderTests (the runner orders classes by name), which puts the Loader back.
-    [Collection("host")]
-    public class OtherSurvivorAchievementTests
-    {
-        [Fact]
-        public void AnotherSurvivorEarnsNoneOfLuffysAchievements()
-        {
-            string game = Path.Combine(Path.GetTempPath(), "luffy-host-" + Guid.NewGuid().ToString("N"));
-            string plugins = Path.Combine(game, "BepInEx", "plugins", "LuffyMod");
-            Directory.CreateDirectory(plugins);
-            File.Copy(typeof(LuffyPlugin).Assembly.Location, Path.Combine(plugins, "LuffyMod.dll"));
-            Chainloader.Provide(R2API.R2API.PluginGUID, R2API.PrefabAPI.PluginGUID, R2API.RecalculateStatsAPI.PluginGUID, R2API.LanguageAPI.PluginGUID);
-            Chainloader.Start(game);
-            ContentManager.LoadContent();
-            LocalUserManager.AddUser(Path.Combine(game, "UserProfiles", "profile.txt"));
-
-            var run = Run.Begin(SurvivorCatalog.FindSurvivorDef("Commando"));
-            var bosses = new[] { "FalseSonBossBodyBrokenLunarShard", "DoorGuardianBody" }.Select(b => run.SpawnEnemy(b, new Vector3(0f, 1f, 10f))).ToList();
-            Engine.Step();
-            foreach (var boss in bosses) boss.healthComponent.TakeDamage(new DamageInfo { damage = 1e6f, attacker = run.playerBody.gameObject });
-            run.End(true, DifficultyIndex.Hard);
-
-            Assert.All(bosses, b => Assert.False(b.healthComponent.alive));
-            foreach (var unlock in new[] { LuffyUnlocks.masteryUnlock, LuffyUnlocks.meridianUnlock, LuffyUnlocks.mementoUnlock })
-                Assert.False(run.localUser.userProfile.HasUnlockable(unlock));
-            Directory.Delete(game, true);
         }
     }
 }

@@ -7,7 +7,11 @@ using BepInEx.Logging;
 using RoR2;
 using RoR2.ContentManagement;
 using UnityEngine.AddressableAssets;
+using LuffyMod.Survivor;
+using UnityEngine;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 namespace LuffyMod.Tests
 {
@@ -15,11 +19,19 @@ namespace LuffyMod.Tests
     [CollectionDefinition("host", DisableParallelization = true)]
     public class HostCollection { }
 
+    // Runs a class's tests in the order of their names.
+    public class ByNameOrderer : ITestCaseOrderer
+    {
+        public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase => testCases.OrderBy(t => t.TestMethod.Method.Name);
+    }
+
+    // The plug-in loaded in this process: first without the Loader body, then with it.
     [Collection("host")]
-    public class MissingLoaderTests
+    [TestCaseOrderer("LuffyMod.Tests.ByNameOrderer", "Tests")]
+    public class InProcessLoadTests
     {
         [Fact]
-        public void WithoutTheLoaderBodyNoSurvivorIsRegisteredAndTheGameGoesOn()
+        public void FirstWithoutTheLoaderBodyNoSurvivorIsRegisteredAndTheGameGoesOn()
         {
             var log = new List<string>();
             ManualLogSource.listener = log.Add;
@@ -40,8 +52,32 @@ namespace LuffyMod.Tests
             Assert.DoesNotContain(SurvivorCatalog.orderedSurvivorDefs, s => s.cachedName == "Luffy");
             Assert.Contains(log, l => l.Contains("Chainloader startup complete"));
             Directory.Delete(game, true);
-            // Later host tests load the game with the Loader.
+            // The next test loads the game with the Loader.
             Addressables.catalog["RoR2/Base/Loader/LoaderBody.prefab"] = loader;
+        }
+
+        [Fact]
+        public void ThenAnotherSurvivorEarnsNoneOfLuffysAchievements()
+        {
+            string game = Path.Combine(Path.GetTempPath(), "luffy-host-" + Guid.NewGuid().ToString("N"));
+            string plugins = Path.Combine(game, "BepInEx", "plugins", "LuffyMod");
+            Directory.CreateDirectory(plugins);
+            File.Copy(typeof(LuffyPlugin).Assembly.Location, Path.Combine(plugins, "LuffyMod.dll"));
+            Chainloader.Provide(R2API.R2API.PluginGUID, R2API.PrefabAPI.PluginGUID, R2API.RecalculateStatsAPI.PluginGUID, R2API.LanguageAPI.PluginGUID);
+            Chainloader.Start(game);
+            ContentManager.LoadContent();
+            LocalUserManager.AddUser(Path.Combine(game, "UserProfiles", "profile.txt"));
+
+            var run = Run.Begin(SurvivorCatalog.FindSurvivorDef("Commando"));
+            var bosses = new[] { "FalseSonBossBodyBrokenLunarShard", "DoorGuardianBody" }.Select(b => run.SpawnEnemy(b, new Vector3(0f, 1f, 10f))).ToList();
+            Engine.Step();
+            foreach (var boss in bosses) boss.healthComponent.TakeDamage(new DamageInfo { damage = 1e6f, attacker = run.playerBody.gameObject });
+            run.End(true, DifficultyIndex.Hard);
+
+            Assert.All(bosses, b => Assert.False(b.healthComponent.alive));
+            foreach (var unlock in new[] { LuffyUnlocks.masteryUnlock, LuffyUnlocks.meridianUnlock, LuffyUnlocks.mementoUnlock })
+                Assert.False(run.localUser.userProfile.HasUnlockable(unlock));
+            Directory.Delete(game, true);
         }
     }
 }
