@@ -30,6 +30,19 @@ namespace LuffyMod.Tests
     [TestCaseOrderer("LuffyMod.Tests.ByNameOrderer", "Tests")]
     public class InProcessLoadTests
     {
+        // What the start does: the plug-in into a plugins folder, the loader, content loading.
+        private static string LoadPlugin()
+        {
+            string game = Path.Combine(Path.GetTempPath(), "luffy-host-" + Guid.NewGuid().ToString("N"));
+            string plugins = Path.Combine(game, "BepInEx", "plugins", "LuffyMod");
+            Directory.CreateDirectory(plugins);
+            File.Copy(typeof(LuffyPlugin).Assembly.Location, Path.Combine(plugins, "LuffyMod.dll"));
+            Chainloader.Provide(R2API.R2API.PluginGUID, R2API.PrefabAPI.PluginGUID, R2API.RecalculateStatsAPI.PluginGUID, R2API.LanguageAPI.PluginGUID);
+            Chainloader.Start(game);
+            ContentManager.LoadContent();
+            return game;
+        }
+
         [Fact]
         public void FirstWithoutTheLoaderBodyNoSurvivorIsRegisteredAndTheGameGoesOn()
         {
@@ -38,14 +51,7 @@ namespace LuffyMod.Tests
             VanillaContent.Build();
             var loader = Addressables.catalog["RoR2/Base/Loader/LoaderBody.prefab"];
             Addressables.catalog.Remove("RoR2/Base/Loader/LoaderBody.prefab");
-            string game = Path.Combine(Path.GetTempPath(), "luffy-host-" + Guid.NewGuid().ToString("N"));
-            string plugins = Path.Combine(game, "BepInEx", "plugins", "LuffyMod");
-            Directory.CreateDirectory(plugins);
-            File.Copy(typeof(LuffyPlugin).Assembly.Location, Path.Combine(plugins, "LuffyMod.dll"));
-
-            Chainloader.Provide(R2API.R2API.PluginGUID, R2API.PrefabAPI.PluginGUID, R2API.RecalculateStatsAPI.PluginGUID, R2API.LanguageAPI.PluginGUID);
-            Chainloader.Start(game);
-            ContentManager.LoadContent();
+            string game = LoadPlugin();
 
             Assert.Contains(log, l => l.Contains("[Error  :  LuffyMod] LuffyMod: Loader body could not be loaded; Luffy will not be registered."));
             Assert.Contains(ContentManager.allLoadedContentPacks, p => p.identifier == "com.cytatec.LuffyMod");
@@ -59,13 +65,7 @@ namespace LuffyMod.Tests
         [Fact]
         public void ThenAnotherSurvivorEarnsNoneOfLuffysAchievements()
         {
-            string game = Path.Combine(Path.GetTempPath(), "luffy-host-" + Guid.NewGuid().ToString("N"));
-            string plugins = Path.Combine(game, "BepInEx", "plugins", "LuffyMod");
-            Directory.CreateDirectory(plugins);
-            File.Copy(typeof(LuffyPlugin).Assembly.Location, Path.Combine(plugins, "LuffyMod.dll"));
-            Chainloader.Provide(R2API.R2API.PluginGUID, R2API.PrefabAPI.PluginGUID, R2API.RecalculateStatsAPI.PluginGUID, R2API.LanguageAPI.PluginGUID);
-            Chainloader.Start(game);
-            ContentManager.LoadContent();
+            string game = LoadPlugin();
             LocalUserManager.AddUser(Path.Combine(game, "UserProfiles", "profile.txt"));
 
             var run = Run.Begin(SurvivorCatalog.FindSurvivorDef("Commando"));
