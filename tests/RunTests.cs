@@ -71,6 +71,7 @@ namespace LuffyMod.Tests
         {
             using var game = new Game();
             string output = game.Play("spawn LemurianBody 5 40 5", "tp 0 40 0", "wait 4", "status");
+            Assert.Contains("run started as LuffyBody(Clone) (Monkey D. Luffy), arriving in SurvivorPod, crosshair StandardCrosshair", output);
             Assert.Contains("LuffyBody(Clone) lands at", output);
             Assert.Contains("health 250/250", output);
             Assert.Single(Output.Damage(output, "LemurianBody", "world"));

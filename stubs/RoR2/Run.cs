@@ -109,7 +109,8 @@ namespace RoR2
             controller.sprintingParticleSystem = sprint.AddComponent<ParticleSystem>();
 
             run.BuildHud(body, controller);
-            Debug.Log("run started as " + body.name + " (" + Language.GetString(body.baseNameToken) + ")");
+            Debug.Log("run started as " + body.name + " (" + Language.GetString(body.baseNameToken) + "), arriving in "
+                + (body.preferredPodPrefab ? body.preferredPodPrefab.name : "no pod") + ", crosshair " + (body._defaultCrosshairPrefab ? body._defaultCrosshairPrefab.name : "none"));
             return run;
         }
 
