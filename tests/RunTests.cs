@@ -67,7 +67,7 @@ namespace LuffyMod.Tests
         }
 
         [Fact]
-        public void RubberBodyTakesNoFallDamageWhileAnEnemyDoes()
+        public void BodyArrivesInItsPodAndRubberBodyTakesNoFallDamageWhileAnEnemyDoes()
         {
             using var game = new Game();
             string output = game.Play("spawn LemurianBody 5 40 5", "tp 0 40 0", "wait 4", "status");
