@@ -137,7 +137,7 @@ namespace RoR2
                 var rb = b ? b.GetComponent<Rigidbody>() : null;
                 if (rb) { rb.isKinematic = false; rb.velocity = force / Math.Max(1f, rb.mass * bones.Length); }
             }
-            Debug.Show("Ragdoll", name + " ragdoll started (" + bones.Length + " bones)");
+            Debug.Show("Ragdoll", name + " ragdoll started (" + bones.Length + " bones" + string.Concat(componentsToDisableOnRagdoll.Where(c => c).Select(c => ", " + c.GetType().Name + " off")) + ")");
         }
     }
 

@@ -106,7 +106,7 @@ namespace UnityEngine
                 if (b && b.isActiveAndEnabled) Call(b, method);
         }
 
-        // One frame: a fixed step, then Update, LateUpdate, OnGUI and the destroys that fell due.
+        // One frame: a fixed step, then Update, animation, LateUpdate, OnGUI and the destroys that fell due.
         public static void Step()
         {
             foreach (var b in Running())
@@ -121,6 +121,7 @@ namespace UnityEngine
             {
                 if (!c.owner || !c.owner.isActiveAndEnabled || !c.routine.MoveNext()) coroutines.Remove(c);
             }
+            foreach (var b in Running()) if (b is Animator a && a.isActiveAndEnabled) a.Evaluate();
             Each("LateUpdate");
             Event.current = new Event { type = EventType.Repaint };
             Each("OnGUI");

@@ -147,13 +147,14 @@ namespace UnityEngine
         public Mesh sharedMesh;
         public bool updateWhenOffscreen;
 
-        // Bakes the current pose: each bone's current placement times its bind pose, in the renderer's space.
+        // Bakes the current pose of a mesh that has one vertex a bone, at the bone's bind position: each vertex skinned
+        // by its bone's current placement times its bind pose, in the renderer's space.
         public void BakeMesh(Mesh mesh)
         {
             var binds = sharedMesh ? sharedMesh.bindposes : new Matrix4x4[0];
             var toLocal = transform.worldToLocalMatrix;
             mesh.vertices = bones.Select((b, i) => b && i < binds.Length
-                ? toLocal.MultiplyPoint3x4(b.localToWorldMatrix.MultiplyPoint3x4(binds[i].inverse.MultiplyPoint3x4(Vector3.zero)))
+                ? toLocal.MultiplyPoint3x4((b.localToWorldMatrix * binds[i]).MultiplyPoint3x4(binds[i].inverse.MultiplyPoint3x4(Vector3.zero)))
                 : Vector3.zero).ToArray();
             mesh.bindposes = binds;
         }
@@ -309,11 +310,15 @@ namespace UnityEngine
         public float velocityScale, lengthScale;
     }
 
-    // Keeps the parameters and states asked of it; plays no animation.
+    // Keeps the parameters and states asked of it and plays no clip: while enabled it holds the transforms under it
+    // at the pose they had when it went live, as a clip would write them each frame before LateUpdate.
     public class Animator : Behaviour
     {
         internal readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         internal readonly Dictionary<int, string> layerStates = new Dictionary<int, string>();
+        private (Transform t, Vector3 p, Quaternion r)[] pose = new (Transform, Vector3, Quaternion)[0];
+        internal override void OnLive() => pose = GetComponentsInChildren<Transform>(true).Where(t => t != transform).Select(t => (t, t.localPosition, t.localRotation)).ToArray();
+        internal void Evaluate() { foreach (var (t, p, r) in pose) if (t) { t.localPosition = p; t.localRotation = r; } }
         public void SetFloat(string name, float value) => floats[name] = value;
         public float GetFloat(string name) => floats.TryGetValue(name, out var v) ? v : 0f;
     }
