@@ -1,6 +1,7 @@
 // The start: does the game's part for a plug-in (puts it into the plugins folder, loads it through the loader,
 // loads content, shows character select), then plays a run from typed commands. See the README for the commands.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -80,6 +81,7 @@ internal static class Program
         var msc = body.modelLocator.modelTransform.GetComponent<ModelSkinController>();
         if (msc) Console.WriteLine("Skins: " + string.Join(", ", msc.skins.Select((s, i) => i + " " + T(s.nameToken))));
         if (luffy.displayPrefab) display = UnityEngine.Object.Instantiate(luffy.displayPrefab);
+        if (display) Console.WriteLine("Display: " + luffy.displayPrefab.name + " showing " + display.transform.GetChild(0).name);
         Engine.Step();
     }
 
@@ -90,7 +92,7 @@ internal static class Program
 
     private static void Command(string[] w)
     {
-        if (w[0] == "skin" && run == null) { skin = int.Parse(w[1]); Console.WriteLine("skin " + skin); return; }
+        if (w[0] == "skin" && run == null) { PickSkin(int.Parse(w[1])); return; }
         if (run == null) StartRun();
         var body = run.playerBody;
         switch (w[0])
@@ -117,6 +119,19 @@ internal static class Program
         }
     }
 
+    // The game offers only the skins the player has unlocked; the display shows the one picked.
+    private static void PickSkin(int index)
+    {
+        var skins = luffy ? luffy.bodyPrefab.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>() : null;
+        if (!skins || index < 0 || index >= skins.skins.Length) { Console.WriteLine("! no skin " + index); return; }
+        var def = skins.skins[index];
+        if (!LocalUserManager.GetFirstLocalUser().userProfile.HasUnlockable(def.unlockableDef)) { Console.WriteLine("! skin " + index + " " + T(def.nameToken) + " is locked"); return; }
+        skin = index;
+        var shown = display ? display.GetComponentInChildren<ModelSkinController>() : null;
+        if (shown) shown.ApplySkin(index);
+        Console.WriteLine("skin " + index + " " + T(def.nameToken));
+    }
+
     private static void StartRun()
     {
         if (!luffy) throw new InvalidOperationException("Luffy is not registered");
@@ -124,6 +139,18 @@ internal static class Program
         run = Run.Begin(luffy, skin);
         Engine.Step();
     }
+
+    // A part skinned to a chain of bones also shows where it reaches: from its first bone to the one farthest from it.
+    private static string Part(SkinnedMeshRenderer r)
+    {
+        if (r.bones.Length < 4) return r.name;
+        var from = r.bones[0].position;
+        return r.name + " " + from + "->" + r.bones.Select(t => t.position).OrderBy(p => Vector3.Distance(p, from)).Last();
+    }
+
+    // The point of the baked copies' meshes farthest from `from`.
+    private static Vector3 Farthest(IEnumerable<GameObject> copies, Vector3 from)
+        => copies.SelectMany(c => c.GetComponent<MeshFilter>().sharedMesh.vertices.Select(c.transform.TransformPoint)).OrderBy(p => Vector3.Distance(p, from)).LastOrDefault();
 
     private static DifficultyIndex Difficulty(string name)
     {
@@ -157,6 +184,10 @@ internal static class Program
         sb.AppendLine("  buffs: " + string.Join(", ", b.TimedBuffs.Select(x => x.def.name + " " + F(x.left) + "s").DefaultIfEmpty("none")));
         foreach (var s in b.GetComponents<GenericSkill>())
             sb.AppendLine("  " + s.skillName + ": " + (s.skillDef ? s.skillDef.skillName : "-") + " stock " + s.stock + "/" + s.maxStock + ", cooldown " + F(s.cooldownRemaining) + "s");
+        var model = b.modelLocator ? b.modelLocator.modelTransform : null;
+        if (model) sb.AppendLine("  " + model.name + " shows " + string.Join(", ", model.GetComponentsInChildren<SkinnedMeshRenderer>().Select(Part)));
+        var copies = Engine.SceneRoots.Where(r => r.GetComponent<MeshRenderer>()).Concat(model ? model.GetComponentsInChildren<MeshRenderer>().Select(r => r.gameObject) : new GameObject[0]);
+        sb.AppendLine("  copies: " + string.Join(", ", copies.GroupBy(c => c.name).Select(g => g.Key + " x" + g.Count() + " reaching " + Farthest(g, b.transform.position)).DefaultIfEmpty("none")));
         foreach (var m in run.enemies)
         {
             var e = m.GetBody();
