@@ -76,6 +76,8 @@ namespace LuffyMod.Tests
             Assert.Contains("giant_l_arm", s[0]);
             Assert.Contains("giant_r_arm", s[0]);
             Assert.DoesNotContain("pre_r_arm", s[0]);
+            // The giant arms punch toward the wall in turns.
+            Assert.True(Math.Max(Points(s[0], "giant_l_arm")[1].z, Points(s[0], "giant_r_arm")[1].z) > 4f);
             Assert.InRange(Points(s[1], "LuffyGiantFistShot")[0].z, 3f, 5.51f);
             Assert.Equal(Rest, s[2].Trim());
         }

@@ -23,6 +23,7 @@ namespace LuffyMod.Survivor.SkillStates
         private float hitInterval;
         private float hitStopwatch;
         private bool barrageStarted;
+        private bool punchRight;
         private LuffyArmRig armRig;
         private Animator animator;
         private LuffyAudio.Voice sound;
@@ -248,6 +249,9 @@ namespace LuffyMod.Survivor.SkillStates
 
             if (armRig)
             {
+                // The giant arms take turns reaching for the impact.
+                armRig.GiantPunch(punchRight, impact, hitInterval * 2f);
+                punchRight = !punchRight;
                 Vector3 from = characterBody ? characterBody.corePosition : transform.position;
                 float distance = Vector3.Distance(from, impact);
                 float spreadSide = Mathf.Lerp(1.2f, 4.5f, Mathf.InverseLerp(4f, 20f, distance));
