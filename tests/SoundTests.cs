@@ -35,6 +35,9 @@ namespace LuffyMod.Tests
             string output = game.Play("spawn LemurianBody 0 1 10", "aim 0 1 10", "press primary", "wait 5", "release primary",
                 "press secondary", "wait 6", "release secondary", "wait 30");
             Assert.Contains("move sounds ready (14/14 voices, 6 clips)", output);
+            // Luffy's display speaks at character select and fades out when the run starts.
+            Assert.True(output.IndexOf("[winmm] play luffysfx_intro_0 from 0") < output.IndexOf("run started"));
+            Assert.True(output.IndexOf("[winmm] setaudio luffysfx_intro_0 volume to 0") > output.IndexOf("run started"));
             Assert.Contains("[winmm] setaudio luffysfx_pistol_0 volume to 800", output);
             for (int i = 0; i < 4; i++) Assert.Contains("[winmm] play luffysfx_pistol_" + i + " from 0", output);
             var fade = Enumerable.Range(1, 10).Select(i => "[winmm] setaudio luffysfx_gatling_0 volume to " + (800 - 80 * i));
