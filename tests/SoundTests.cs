@@ -36,7 +36,7 @@ namespace LuffyMod.Tests
                 "press secondary", "wait 6", "release secondary", "wait 30");
             Assert.Contains("move sounds ready (14/14 voices, 6 clips)", output);
             // Luffy's display speaks at character select and fades out when the run starts.
-            Assert.True(output.IndexOf("[winmm] play luffysfx_intro_0 from 0") < output.IndexOf("run started"));
+            Assert.InRange(output.IndexOf("[winmm] play luffysfx_intro_0 from 0"), 0, output.IndexOf("run started"));
             Assert.True(output.IndexOf("[winmm] setaudio luffysfx_intro_0 volume to 0") > output.IndexOf("run started"));
             Assert.Contains("[winmm] setaudio luffysfx_pistol_0 volume to 800", output);
             for (int i = 0; i < 4; i++) Assert.Contains("[winmm] play luffysfx_pistol_" + i + " from 0", output);
