@@ -1,5 +1,4 @@
-// Stand-in for the BepInEx loader: plug-in attributes, BaseUnityPlugin, the console logger, and the chainloader
-// that finds plug-ins in the plugins folder and starts them.
+// Stand-in for the BepInEx loader: plug-in attributes, BaseUnityPlugin, the logger, and the chainloader that starts plug-ins from the plugins folder.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
-// Stand-in for BepInEx.Configuration: a real config file with sections, defaults, descriptions and
-// acceptable ranges, read at bind and saved after; KeyboardShortcut parsed from and written to it.
+// Stand-in for BepInEx.Configuration: a real config file (sections, defaults, descriptions, ranges) and KeyboardShortcut.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,5 +1,4 @@
-// Stand-in for R2API: the module GUIDs, PrefabAPI.InstantiateClone, LanguageAPI, RecalculateStatsAPI and the
-// network compatibility attribute.
+// Stand-in for R2API: module GUIDs, PrefabAPI.InstantiateClone, LanguageAPI, RecalculateStatsAPI, NetworkCompatibility.
 using System;
 using System.Collections.Generic;
 using RoR2;

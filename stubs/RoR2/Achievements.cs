@@ -1,7 +1,5 @@
-// Stand-in for the game's achievements: every [RegisterAchievement] class in the loaded assemblies, one set per
-// signed-in local user, told when the user's living body meets or breaks its body requirement; a grant unlocks
-// the reward in the user's profile. The stand-in's rule for the per-survivor clear: its final boss body,
-// DoorGuardianBody, dies while the required survivor is played.
+// Stand-in for the game's achievements: each [RegisterAchievement] class per signed-in user, its body requirement, grants.
+// The stand-in's rule for the per-survivor clear: its final boss body, DoorGuardianBody, dies while the required survivor is played.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
-// Stand-in for the game's character body side (RoR2): bodies, stats and buffs, masters, teams, health and
-// damage, motor, direction, input bank and the model locator.
+// Stand-in for the game's (RoR2) bodies: stats and buffs, masters, teams, health and damage, direction, input bank, model locator.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -141,7 +140,6 @@ namespace RoR2
         }
 
         public bool HasBuff(BuffDef def) => def && buffs.Contains(def);
-        public int GetBuffCount(BuffDef def) => buffs.Count(b => b == def);
 
         public void AddTimedBuff(BuffDef def, float duration)
         {
@@ -194,7 +192,6 @@ namespace RoR2
         private CharacterBody body;
 
         public CharacterBody GetBody() => body;
-        public GameObject GetBodyObject() => body ? body.gameObject : null;
 
         // Spawns this master's body into the world.
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
@@ -219,7 +216,6 @@ namespace RoR2
     public class HealthComponent : MonoBehaviour
     {
         public float health;
-        public float shield;
         public bool godMode;
         public CharacterBody body => GetComponent<CharacterBody>();
         public bool alive => health > 0f || !started;
@@ -312,7 +308,6 @@ namespace RoR2
             public bool wasDown;
             public bool hasPressBeenClaimed;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState)
             {
                 hasPressBeenClaimed &= newState;

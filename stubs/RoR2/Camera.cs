@@ -1,5 +1,4 @@
-// Stand-in for the game's camera and HUD side: camera params and their overrides, camera rigs, shake, the HUD
-// with its skill icons, the local user, pause and the audio volume convars. Camera changes print a line.
+// Stand-in for the game's camera and HUD: camera params and overrides, rigs, shake, HUD, local user and profile, pause, volume convars.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -33,7 +32,7 @@ namespace RoR2
             public CharacterCameraParamsData cameraParamsData;
             public float priority;
         }
-        public struct CameraParamsOverrideHandle { internal int id; public bool isValid => id != 0; }
+        public struct CameraParamsOverrideHandle { internal int id; }
 
         public CharacterCameraParams cameraParams;
         private readonly List<(int id, CameraParamsOverrideRequest request)> overrides = new List<(int, CameraParamsOverrideRequest)>();
@@ -63,7 +62,6 @@ namespace RoR2
                 return d;
             }
         }
-        public int overrideCount => overrides.Count;
     }
 
     public class CameraRigController : MonoBehaviour

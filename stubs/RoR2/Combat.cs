@@ -1,5 +1,4 @@
-// Stand-in for the game's combat: layers, hurtboxes, damage info and reports, BulletAttack, BlastAttack,
-// BullseyeSearch, friendly fire, the global damage and death events, effects and game sounds (printed).
+// Stand-in for the game's combat: layers, hurtboxes, damage, bullets, blasts, bullseye search, global events, effects and sounds (printed).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,7 +14,6 @@ namespace RoR2
         public LayerMask mask => 1 << intVal;
         private LayerIndex(int v) { intVal = v; }
 
-        public static readonly LayerIndex defaultLayer = new LayerIndex(0);
         public static readonly LayerIndex ragdoll = new LayerIndex(8);
         public static readonly LayerIndex body = new LayerIndex(9);
         public static readonly LayerIndex entityPrecise = new LayerIndex(10);

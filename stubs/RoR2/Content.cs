@@ -1,6 +1,4 @@
-// Stand-in for the game's content loading (RoR2.ContentManagement) and the catalogs it fills: content pack
-// providers and their three steps, bodies, masters, survivors, skills, families, entity states, buffs,
-// unlockables, the language lookup and LegacyResourcesAPI.
+// Stand-in for the game's content loading (providers and their three steps), its catalogs, language lookup and LegacyResourcesAPI.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -129,9 +127,6 @@ namespace RoR2
         internal static readonly List<GameObject> bodies = new List<GameObject>();
         internal static readonly List<GameObject> masters = new List<GameObject>();
         internal static readonly List<SurvivorDef> survivors = new List<SurvivorDef>();
-        internal static readonly List<SkillDef> skills = new List<SkillDef>();
-        internal static readonly List<SkillFamily> families = new List<SkillFamily>();
-        internal static readonly List<Type> entityStates = new List<Type>();
         internal static readonly List<BuffDef> buffs = new List<BuffDef>();
         internal static readonly List<UnlockableDef> unlockables = new List<UnlockableDef>();
 
@@ -142,9 +137,6 @@ namespace RoR2
                 bodies.AddRange(p.bodyPrefabs);
                 masters.AddRange(p.masterPrefabs);
                 survivors.AddRange(p.survivorDefs);
-                skills.AddRange(p.skillDefs);
-                families.AddRange(p.skillFamilies);
-                entityStates.AddRange(p.entityStateTypes);
                 buffs.AddRange(p.buffDefs);
                 unlockables.AddRange(p.unlockableDefs);
             }
@@ -162,7 +154,6 @@ namespace RoR2
         }
         public static BodyIndex FindBodyIndex(GameObject body) => body ? FindBodyIndex(body.name.Replace("(Clone)", "")) : BodyIndex.None;
         public static GameObject GetBodyPrefab(BodyIndex index) => index >= 0 && (int)index < Catalogs.bodies.Count ? Catalogs.bodies[(int)index] : null;
-        public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
     }
 
     public static class MasterCatalog
@@ -176,26 +167,9 @@ namespace RoR2
         public static SurvivorDef FindSurvivorDef(string cachedName) => Catalogs.survivors.FirstOrDefault(s => s.cachedName == cachedName);
     }
 
-    public static class SkillCatalog
-    {
-        public static IEnumerable<SkillDef> allSkillDefs => Catalogs.skills;
-        public static IEnumerable<SkillFamily> allSkillFamilies => Catalogs.families;
-    }
-
-    public static class EntityStateCatalog
-    {
-        public static IEnumerable<Type> stateTypes => Catalogs.entityStates;
-    }
-
-    public static class BuffCatalog
-    {
-        public static IEnumerable<BuffDef> buffDefs => Catalogs.buffs;
-    }
-
     public static class UnlockableCatalog
     {
         public static UnlockableDef GetUnlockableDef(string name) => Catalogs.unlockables.FirstOrDefault(u => u.cachedName == name);
-        public static IEnumerable<UnlockableDef> all => Catalogs.unlockables;
     }
 
     public static class Language

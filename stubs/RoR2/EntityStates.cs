@@ -1,6 +1,4 @@
-// Stand-in for the game's entity state machines and base states (EntityStates): initial and main states,
-// SetNextState, interrupt priorities, the members the skill states use, and the character's main state
-// that moves, jumps and fires skills from the input bank.
+// Stand-in for the game's entity state machines and base states (EntityStates), and the main state that moves and fires skills.
 using System;
 using System.Linq;
 using EntityStates;

@@ -1,5 +1,4 @@
-// Stand-in for the game's model side: CharacterModel, ChildLocator, skins and their controller, item display
-// rules, the ragdoll controller and temporary overlays (printed).
+// Stand-in for the game's model side: CharacterModel, ChildLocator, skins, item display rules, ragdoll and overlays (printed).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -45,7 +44,7 @@ namespace RoR2
 
     public class ItemDisplayRuleSet : ScriptableObject
     {
-        public struct KeyAssetRuleGroup { public UnityEngine.Object keyAsset; }
+        public struct KeyAssetRuleGroup { }
         public KeyAssetRuleGroup[] keyAssetRuleGroups = new KeyAssetRuleGroup[0];
     }
 
@@ -53,8 +52,8 @@ namespace RoR2
     {
         public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
         public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
-        public struct ProjectileGhostReplacement { public GameObject projectilePrefab, projectileGhostReplacementPrefab; }
-        public struct MinionSkinReplacement { public GameObject minionBodyPrefab; public SkinDef minionSkin; }
+        public struct ProjectileGhostReplacement { }
+        public struct MinionSkinReplacement { }
 
         public string nameToken;
         public Sprite icon;

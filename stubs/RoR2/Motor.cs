@@ -1,5 +1,4 @@
-// Stand-in for the game's CharacterMotor: velocity, walking from moveDirection, gravity, jumping, forces,
-// collisions with the world's boxes (raising onMovementHit), ground, and fall damage on a hard landing.
+// Stand-in for the game's CharacterMotor: walking, gravity, forces, collisions with the world's boxes, ground and fall damage.
 using System;
 using System.Linq;
 using KinematicCharacterController;

@@ -1,5 +1,4 @@
-// Stand-in for the game's components that only carry data on vanilla prefabs: the Loader's hook projectile,
-// its static charge, and the character-select display controller.
+// Stand-in for the game's data-only components on vanilla prefabs: the Loader's hook and static charge, the select display controller.
 using UnityEngine;
 
 namespace RoR2
@@ -8,8 +7,8 @@ namespace RoR2
 
     public class CharacterSelectSurvivorPreviewDisplayController : MonoBehaviour
     {
-        public struct SkillChangeResponse { public Object triggerSkill; }
-        public struct SkinChangeResponse { public Object triggerSkin; }
+        public struct SkillChangeResponse { }
+        public struct SkinChangeResponse { }
 
         public GameObject bodyPrefab;
         public SkillChangeResponse[] skillChangeResponses = new SkillChangeResponse[0];

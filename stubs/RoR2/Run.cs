@@ -1,5 +1,4 @@
-// Stand-in for the game's run: its start as the local player, its end (Run.onClientGameOverGlobal with its
-// report) and the difficulties (DifficultyIndex/Catalog/Def).
+// Stand-in for the game's run: its start as the local player, its end (onClientGameOverGlobal) and the difficulties.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -67,7 +66,6 @@ namespace RoR2
         public CharacterBody playerBody => playerMaster ? playerMaster.GetBody() : null;
         public LocalUser localUser { get; private set; }
         public readonly List<CharacterMaster> enemies = new List<CharacterMaster>();
-        public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
         // The point the player keeps the crosshair on.
         public Vector3 aimPoint = new Vector3(0f, 1.4f, 100f);
         public Vector3 moveVector;

@@ -1,5 +1,4 @@
-// Stand-in for the game's skills: skill defs (plain and stepped), families, GenericSkill with stock, recharge and
-// cooldown, and SkillLocator.
+// Stand-in for the game's skills: skill defs (plain and stepped), families, GenericSkill with stock and cooldown, SkillLocator.
 using System;
 using System.Linq;
 using EntityStates;
@@ -173,6 +172,5 @@ namespace RoR2
             if (!skill) return SkillSlot.None;
             return skill == primary ? SkillSlot.Primary : skill == secondary ? SkillSlot.Secondary : skill == utility ? SkillSlot.Utility : skill == special ? SkillSlot.Special : SkillSlot.None;
         }
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
     }
 }

@@ -1,6 +1,4 @@
-// Stand-in for the game's own content, built in code with plain values: the Loader (body, display, master,
-// hook), MUL-T and Commando bodies, a few enemies, the crosshair, pod, effects and materials, served by address
-// and by legacy resource path, plus the difficulties.
+// Stand-in for the game's own content, built in code with plain values and served by address and legacy path (see VanillaContent).
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
-// Stand-in for the engine's asset loading: Addressables served from the stand-in game's own content by path
-// (an unknown key throws InvalidKeyException, as the engine's does), and AssetBundle.
+// Stand-in for the engine's Addressables: the game's content served by path; an unknown key throws, as the engine's does.
 using System;
 using System.Collections.Generic;
 

@@ -1,5 +1,4 @@
-// Stand-in for the engine's player loop: scene roots, the lifecycle of live objects (Awake, OnEnable, Start,
-// FixedUpdate, Update, LateUpdate in DefaultExecutionOrder, OnGUI, OnDisable, OnDestroy) and delayed Destroy.
+// Stand-in for the engine's player loop: scene roots, the live objects' lifecycle in DefaultExecutionOrder, delayed Destroy.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,7 +13,6 @@ namespace UnityEngine
         private static readonly HashSet<Component> started = new HashSet<Component>();
         private static readonly HashSet<Behaviour> enabledCalled = new HashSet<Behaviour>();
         private static readonly List<(Object obj, float time)> pendingDestroy = new List<(Object, float)>();
-        internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
 
         // Runs after each frame; the host hooks its own per-frame work here.
@@ -117,10 +115,6 @@ namespace UnityEngine
             Time.time += Time.deltaTime;
             Time.frameCount++;
             Each("Update");
-            foreach (var c in coroutines.ToArray())
-            {
-                if (!c.owner || !c.owner.isActiveAndEnabled || !c.routine.MoveNext()) coroutines.Remove(c);
-            }
             foreach (var b in Running()) if (b is Animator a && a.isActiveAndEnabled) a.Evaluate();
             Each("LateUpdate");
             Event.current = new Event { type = EventType.Repaint };

@@ -1,5 +1,4 @@
-// Stand-in for UnityEngine's object model: Object (with its null rules), GameObject, Component, Behaviour,
-// MonoBehaviour, ScriptableObject, Transform, cloning, and the live-object lifecycle the game loop runs.
+// Stand-in for UnityEngine's objects: null rules, GameObject, components, Transform, cloning, and the live lifecycle.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -249,22 +248,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => enabledValue && gameObject.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        // Runs the routine's steps once a frame from the game loop.
-        public Coroutine StartCoroutine(IEnumerator routine)
-        {
-            var c = new Coroutine { routine = routine, owner = this };
-            Engine.coroutines.Add(c);
-            return c;
-        }
-    }
-
-    public sealed class Coroutine
-    {
-        internal IEnumerator routine;
-        internal MonoBehaviour owner;
-    }
+    public class MonoBehaviour : Behaviour { }
 
     public class Transform : Component, IEnumerable
     {

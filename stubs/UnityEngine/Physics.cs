@@ -1,5 +1,4 @@
-// Stand-in for UnityEngine's physics: sphere, capsule and box colliders on layers, rigidbodies and joints as data,
-// and the ray and sphere-cast queries the plug-in makes, answered against the live colliders.
+// Stand-in for UnityEngine's physics: colliders on layers, rigidbodies and joints as data, ray and sphere-cast queries.
 using System;
 using System.Collections.Generic;
 using System.Linq;

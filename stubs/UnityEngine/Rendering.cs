@@ -1,6 +1,4 @@
-// Stand-in for UnityEngine's rendering side (materials, shaders, textures, sprites, meshes, renderers, lines,
-// particles, animator, camera): it keeps what it is asked and draws nothing. Texture2D keeps its pixels and
-// ImageConversion decodes PNG through StbImageSharp.
+// Stand-in for UnityEngine's rendering: keeps what it is asked and draws nothing; Texture2D keeps pixels, PNG via StbImageSharp.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -77,7 +75,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) { Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length)); }
         public void Apply() { }
         public void Apply(bool generateMipMaps, bool makeNoLongerReadable) { }
@@ -169,7 +166,6 @@ namespace UnityEngine
         public Color startColor, endColor;
         private readonly Dictionary<int, Vector3> positions = new Dictionary<int, Vector3>();
         public void SetPosition(int i, Vector3 p) => positions[i] = p;
-        public Vector3 GetPosition(int i) => positions.TryGetValue(i, out var p) ? p : Vector3.zero;
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }

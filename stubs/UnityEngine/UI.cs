@@ -1,5 +1,4 @@
-// Stand-in for UnityEngine's input, screen, immediate-mode GUI and canvas pieces: keys are pressed by the host,
-// GUI draws nothing and prints a label's text when it changes.
+// Stand-in for UnityEngine's input, screen, GUI (prints a label when it changes) and canvas pieces.
 using System;
 using System.Collections.Generic;
 
