@@ -34,5 +34,19 @@ namespace LuffyMod.Tests
             Assert.DoesNotContain("luffybundle not found", output);
             Assert.Contains("AimAssistAngle = 15", File.ReadAllText(game.ConfigPath));
         }
+
+        [Fact]
+        public void PistolTimingAndSplashFollowTheConfigWithTheFistAsTheLeastSplash()
+        {
+            using var game = new Game();
+            game.Play();
+            game.SetConfig("BaseDuration", "0.6");
+            game.SetConfig("ImpactRadius", "0");
+            game.SetConfig("LogPistolPunches", "true");
+            string output = game.Play("spawn LemurianBody 0 1 10", "spawn BeetleBody 2 1 10", "aim 0 1 10", "press primary", "wait 1");
+            Assert.Matches(@"\[Pistol #2\] hand=L interval=0\.6[0-4]\ds duration=0\.600s", output);
+            Assert.Contains("[Effect] OmniImpactVFXLoader at (0.00, 1.00, 9.40) scale 0.75", output);
+            Assert.Empty(Output.Damage(output, "BeetleBody"));
+        }
     }
 }
