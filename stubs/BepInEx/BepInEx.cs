@@ -71,7 +71,10 @@ namespace BepInEx.Logging
         public static Action<string> listener = Console.WriteLine;
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
-        public void Log(LogLevel level, object data) => listener("[" + level.ToString().PadRight(7) + ":" + SourceName.PadLeft(10) + "] " + data);
+        // As the loader's console by default: everything but Debug.
+        private const LogLevel Shown = LogLevel.Fatal | LogLevel.Error | LogLevel.Warning | LogLevel.Message | LogLevel.Info;
+
+        public void Log(LogLevel level, object data) { if ((Shown & level) != 0) listener("[" + level.ToString().PadRight(7) + ":" + SourceName.PadLeft(10) + "] " + data); }
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
