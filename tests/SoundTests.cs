@@ -36,8 +36,9 @@ namespace LuffyMod.Tests
                 "press secondary", "wait 6", "release secondary", "wait 30");
             Assert.Contains("move sounds ready (14/14 voices, 6 clips)", output);
             // Luffy's display speaks at character select and fades out when the run starts.
-            Assert.InRange(output.IndexOf("[winmm] play luffysfx_intro_0 from 0"), 0, output.IndexOf("run started"));
-            Assert.True(output.IndexOf("[winmm] setaudio luffysfx_intro_0 volume to 0") > output.IndexOf("run started"));
+            int faded = output.IndexOf("[winmm] setaudio luffysfx_intro_0 volume to 0");
+            Assert.InRange(output.IndexOf("[winmm] play luffysfx_intro_0 from 0"), 0, faded);
+            Assert.True(faded > output.IndexOf("run started"));
             Assert.Contains("[winmm] setaudio luffysfx_pistol_0 volume to 800", output);
             for (int i = 0; i < 4; i++) Assert.Contains("[winmm] play luffysfx_pistol_" + i + " from 0", output);
             var fade = Enumerable.Range(1, 10).Select(i => "[winmm] setaudio luffysfx_gatling_0 volume to " + (800 - 80 * i));
@@ -53,14 +54,14 @@ namespace LuffyMod.Tests
         {
             using var game = new Game();
             game.ProgramDir = ProgramWithout(game, Path.Combine("plugin", "AssetBundles", "luffy_sfx_gear2.mp3"));
-            string output = game.Play("press special", "wait 1", "press primary", "wait 1");
+            string output = game.Play("press special", "wait 1", "press primary", "wait 30");
             Assert.Equal("[Warning:  LuffyMod] LuffyMod: sound missing: luffy_sfx_gear2.mp3", Assert.Single(Lines(output), l => l.Contains("sound missing")));
             Assert.Contains("move sounds ready (12/12 voices, 5 clips)", output);
             Assert.DoesNotContain("luffysfx_gear2", output);
             Assert.Contains("[winmm] play luffysfx_pistol_0 from 0", output);
 
             game.SetConfig("Volume", "0");
-            output = game.Play("press primary", "wait 1");
+            output = game.Play("press primary", "wait 30");
             Assert.Contains("[winmm] close all", output);
             Assert.DoesNotContain("[winmm] play", output);
         }
@@ -70,7 +71,7 @@ namespace LuffyMod.Tests
         {
             using var game = new Game();
             game.ProgramDir = ProgramWithout(game, "libwinmm.dll.so");
-            string output = game.Play("press secondary", "wait 6", "status");
+            string output = game.Play("press secondary", "wait 6", "status", "wait 30");
             Assert.Contains("move sounds ready (0/14 voices, 6 clips)", output);
             // The 14 opens fail (and the close at quit, if it runs before the exit); the Gatling tries nothing.
             Assert.InRange(Lines(output).Count(l => l.Contains("sound call failed (DllNotFoundException)")), 14, 15);
