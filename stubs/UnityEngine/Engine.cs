@@ -123,7 +123,7 @@ namespace UnityEngine
             {
                 if (d.time > Time.time + 1e-4f) continue;
                 pendingDestroy.Remove(d);
-                if (d.obj) d.obj.DestroyNowFromLoop();
+                if (d.obj) d.obj.DestroyNow();
             }
             afterFrame?.Invoke();
         }

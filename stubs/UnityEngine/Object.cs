@@ -43,7 +43,6 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object obj) { }
 
         internal virtual void DestroyNow() { destroyed = true; }
-        internal void DestroyNowFromLoop() => DestroyNow();
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays, null);
@@ -53,13 +52,7 @@ namespace UnityEngine
         private static Object Clone(Object original, Transform parent, bool worldPositionStays, (Vector3, Quaternion)? place)
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject source = original is GameObject g ? g : (original as Component)?.gameObject;
-            if (source == null)
-            {
-                Object copy = original.ShallowCopy();
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
+            GameObject source = original as GameObject ?? ((Component)original).gameObject;
             var map = new Dictionary<Object, Object>();
             GameObject clone = Cloning.CopyHierarchy(source, map);
             clone.name = source.name + "(Clone)";
@@ -70,13 +63,6 @@ namespace UnityEngine
             else Engine.AddRoot(clone);
             Engine.Activate(clone);
             return original is GameObject ? clone : map[original];
-        }
-
-        internal Object ShallowCopy()
-        {
-            var copy = (Object)MemberwiseClone();
-            typeof(Object).GetField("instanceId", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, ++nextId);
-            return copy;
         }
     }
 
@@ -211,8 +197,6 @@ namespace UnityEngine
         internal virtual void OnAdded() { }
         // Called when the component first becomes part of the live world (engine-side components register here).
         internal virtual void OnLive() { }
-        // Called on a copy once its serialized fields are copied.
-        internal virtual void AfterClone(Component source) { }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
@@ -234,7 +218,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        private bool enabledValue = true;
+        internal bool enabledValue = true;
         public bool enabled
         {
             get => enabledValue;
@@ -372,17 +356,12 @@ namespace UnityEngine
                 if (c is Transform || !c) continue;
                 var copy = (Component)Activator.CreateInstance(c.GetType(), true);
                 copy.gameObjectRef = go;
-                if (c is Behaviour b) ((Behaviour)copy).enabledRaw(b.enabled);
+                if (c is Behaviour b) ((Behaviour)copy).enabledValue = b.enabled;
                 go.components.Add(copy);
                 map[c] = copy;
             }
             foreach (var child in source.transform.children) CopyObjects(child.gameObject, t, map);
             return go;
-        }
-
-        private static void enabledRaw(this Behaviour b, bool value)
-        {
-            typeof(Behaviour).GetField("enabledValue", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(b, value);
         }
 
         internal static void CopyFields(object src, object dst, Dictionary<Object, Object> map)
@@ -395,7 +374,6 @@ namespace UnityEngine
                     f.SetValue(dst, Remap(f.GetValue(src), map, 0));
                 }
             }
-            if (src is Component sc) ((Component)dst).AfterClone(sc);
         }
 
         private static bool IsSerialized(FieldInfo f)
