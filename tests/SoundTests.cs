@@ -33,7 +33,7 @@ namespace LuffyMod.Tests
         {
             using var game = new Game();
             string output = game.Play("spawn LemurianBody 0 1 10", "aim 0 1 10", "press primary", "wait 5", "release primary",
-                "press secondary", "wait 6", "release secondary", "wait 30");
+                "press secondary", "wait 6", "release secondary", "press primary", "wait 0.1", "release primary", "wait 30");
             Assert.Contains("move sounds ready (14/14 voices, 6 clips)", output);
             // Luffy's display speaks at character select and fades out when the run starts.
             int faded = output.IndexOf("[winmm] setaudio luffysfx_intro_0 volume to 0");
@@ -45,6 +45,9 @@ namespace LuffyMod.Tests
             var expected = new[] { "[winmm] stop luffysfx_gatling_0", "[winmm] setaudio luffysfx_gatling_0 volume to 800", "[winmm] play luffysfx_gatling_0 from 0" }
                 .Concat(fade).Append("[winmm] stop luffysfx_gatling_0");
             Assert.Equal(expected, Lines(output).Where(l => l.Contains("luffysfx_gatling_0") && !l.StartsWith("[winmm] open")));
+            // A punch right after the Gatling plays while its fade still runs.
+            var afterGatling = Lines(output).SkipWhile(l => l != "[winmm] setaudio luffysfx_gatling_0 volume to 720").ToList();
+            Assert.InRange(afterGatling.FindIndex(l => l.StartsWith("[winmm] play luffysfx_pistol")), 0, afterGatling.IndexOf("[winmm] stop luffysfx_gatling_0"));
             Assert.Equal("[winmm] close all", Lines(output).Last(l => l.StartsWith("[winmm]")));
             Assert.DoesNotContain("sound error", output);
         }

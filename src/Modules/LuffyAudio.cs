@@ -5,6 +5,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using RoR2;
 using UnityEngine;
 
@@ -182,19 +183,19 @@ namespace LuffyMod.Modules
             string alias = clip.aliases[index];
             float start = v.volume;
 
-            Enqueue(() =>
+            // one step a job, the next queued 40 ms later, so plays queued meanwhile are not held up
+            int steps = Mathf.Clamp(Mathf.RoundToInt(fadeSeconds / 0.04f), 0, 25);
+            int i = steps;
+            Action step = null;
+            step = () =>
             {
-                int steps = Mathf.Clamp(Mathf.RoundToInt(fadeSeconds / 0.04f), 0, 25);
-                for (int i = steps - 1; i >= 0; i--)
-                {
-                    lock (clip) { if (clip.generation[index] != generation) return; }
-                    int level = Mathf.RoundToInt(start * 1000 * i / Mathf.Max(1, steps));
-                    Send("setaudio " + alias + " volume to " + level.ToString(CultureInfo.InvariantCulture));
-                    Thread.Sleep(40);
-                }
                 lock (clip) { if (clip.generation[index] != generation) return; }
-                Send("stop " + alias);
-            });
+                if (--i < 0) { Send("stop " + alias); return; }
+                int level = Mathf.RoundToInt(start * 1000 * i / Mathf.Max(1, steps));
+                Send("setaudio " + alias + " volume to " + level.ToString(CultureInfo.InvariantCulture));
+                Task.Delay(40).ContinueWith(_ => Enqueue(step));
+            };
+            Enqueue(step);
         }
 
         // Global volume: game Master × SFX sliders × the mod's own setting.
