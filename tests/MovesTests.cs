@@ -21,6 +21,7 @@ namespace LuffyMod.Tests
             Assert.Equal(1, Output.Count(output, "[Camera] override off"));
             Assert.Equal(1, Output.Count(output, "[Shake] LuffyGatlingShake end"));
             Assert.Equal(1, Output.Count(output, "[Particles] LuffyGatlingSpeedLines stop"));
+            Assert.DoesNotContain("Particle Velocity curves must all be in the same mode", output);
             Assert.Matches(@"LuffyGumGumGatling stock 0/1, cooldown 8\.9", output);
         }
 

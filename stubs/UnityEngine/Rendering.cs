@@ -196,6 +196,10 @@ namespace UnityEngine
         {
             if (isPlaying) return;
             isPlaying = true;
+            // As the engine: velocity curves of mixed modes are refused, and the particles keep still.
+            var v = velocityOverLifetime;
+            if (v.enabled && (v.x.mode != v.y.mode || v.y.mode != v.z.mode))
+                Debug.logger("[Engine][Error] Particle Velocity curves must all be in the same mode");
             if (gameObject.isLive) Debug.Show("Particles", name + " play");
         }
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior)
@@ -212,9 +216,10 @@ namespace UnityEngine
         {
             public float min, max;
             public AnimationCurve curve;
-            public MinMaxCurve(float value) { min = max = value; curve = null; }
-            public MinMaxCurve(float min, float max) { this.min = min; this.max = max; curve = null; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) { min = max = multiplier; this.curve = curve; }
+            internal string mode;
+            public MinMaxCurve(float value) { min = max = value; curve = null; mode = "constant"; }
+            public MinMaxCurve(float min, float max) { this.min = min; this.max = max; curve = null; mode = "two constants"; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) { min = max = multiplier; this.curve = curve; mode = "curve"; }
             public static implicit operator MinMaxCurve(float v) => new MinMaxCurve(v);
         }
 

@@ -170,8 +170,9 @@ namespace LuffyMod.Survivor.Components
             ParticleSystem.VelocityOverLifetimeModule velocity = ps.velocityOverLifetime;
             velocity.enabled = true;
             velocity.space = ParticleSystemSimulationSpace.Local;
-            velocity.x = new ParticleSystem.MinMaxCurve(0f);
-            velocity.y = new ParticleSystem.MinMaxCurve(0f);
+            // all three axes in the same (two-constant) mode, as the engine requires
+            velocity.x = new ParticleSystem.MinMaxCurve(0f, 0f);
+            velocity.y = new ParticleSystem.MinMaxCurve(0f, 0f);
             velocity.z = new ParticleSystem.MinMaxCurve(-48f, -36f);
 
             // fade in at spawn, out by the end of each streak's life - nothing cuts off or pops
