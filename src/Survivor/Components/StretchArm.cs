@@ -100,9 +100,9 @@ namespace LuffyMod.Survivor.Components
         public void Release()
         {
             if (releasing) return;
+            releaseFraction = CurrentFraction();
             releasing = true;
             releaseStart = age;
-            releaseFraction = CurrentFraction();
             persistent = false;
         }
 
