@@ -35,9 +35,9 @@ namespace LuffyMod.Survivor
                 return;
             }
             // Gear 2: unmistakably fast. Ground speed, attack speed, some damage.
-            args.moveSpeedMultAdd += 1.25f;
-            args.attackSpeedMultAdd += 1.25f;
-            args.damageMultAdd += 0.35f;
+            args.moveSpeedMultAdd += LuffyStaticValues.gear2MoveSpeedBonus;
+            args.attackSpeedMultAdd += LuffyStaticValues.gear2AttackSpeedBonus;
+            args.damageMultAdd += LuffyStaticValues.gear2DamageBonus;
         }
     }
 }

@@ -63,7 +63,7 @@ namespace LuffyMod.Survivor
                 // Scaled by mass so heavy targets are still moved.
                 float mass = victim.characterMotor ? victim.characterMotor.mass : (victim.rigidbody ? victim.rigidbody.mass : 100f);
                 // Horizontal push plus a small upward pop for grounded targets.
-                Vector3 force = dir * 9f + (victim.isFlying ? Vector3.zero : Vector3.up * 4f);
+                Vector3 force = dir * LuffyStaticValues.pistolKnockback + (victim.isFlying ? Vector3.zero : Vector3.up * LuffyStaticValues.pistolKnockbackUp);
                 victim.healthComponent.TakeDamageForce(force * mass, true, false);
             }
             catch (Exception e)

@@ -27,7 +27,7 @@ namespace LuffyMod.Survivor
         public const float gatlingFlySpeed = 5f;
         public const float gatlingFlyAcceleration = 45f;
 
-        // Gum-Gum Rocket (special) -------------------------------------------
+        // Gum-Gum Rocket (utility) -------------------------------------------
         public const float rocketRange = 60f;
         public const float rocketMinDamageCoefficient = 3f;
         public const float rocketMaxDamageCoefficient = 9f;
@@ -40,7 +40,7 @@ namespace LuffyMod.Survivor
         public const float rocketSteerMultiplier = 0.5f;
         public const float rocketInitialPull = 8f;
 
-        // Gum-Gum Gear 2 (utility) -------------------------------------------
+        // Gum-Gum Gear 2 (special) -------------------------------------------
         public const float gear2Duration = 20f;
         public const float gear2Cooldown = 30f;
         public const float gear2ActivationDuration = 0.2f;

@@ -53,31 +53,31 @@ namespace LuffyMod.Survivor
             R2API.LanguageAPI.Add("LUFFYMOD_LUFFY_PRIMARY_PISTOL_NAME", "Gum-Gum Pistol");
             R2API.LanguageAPI.Add(
                 "LUFFYMOD_LUFFY_PRIMARY_PISTOL_DESCRIPTION",
-                "Stretch an arm forward up to " + Util(Num(30f) + "m") +
+                "Stretch an arm forward up to " + Util(Num(LuffyStaticValues.pistolRange) + "m") +
                 ". The fist hits the first enemy and everything around it for " + Dmg(Pct(LuffyMod.Modules.LuffyConfig.PistolDamageCoefficient) + " damage") + " and " + Util("knocks back") + " non-boss enemies. Alternates arms. Attack speed increases punch rate.");
 
             R2API.LanguageAPI.Add("LUFFYMOD_LUFFY_SECONDARY_GATLING_NAME", "Gum-Gum Gatling");
             R2API.LanguageAPI.Add(
                 "LUFFYMOD_LUFFY_SECONDARY_GATLING_DESCRIPTION",
-                "Unleash an aimed barrage for " + Util(Num(5f) + " seconds") +
-                ", throwing " + Dmg(Num(12f) + " punches per second") +
-                " for " + Dmg(Pct(0.7f) + " damage") + " each. " +
+                "Unleash an aimed barrage for " + Util(Num(LuffyStaticValues.gatlingDuration) + " seconds") +
+                ", throwing " + Dmg(Num(LuffyStaticValues.gatlingPunchesPerSecond) + " punches per second") +
+                " for " + Dmg(Pct(LuffyStaticValues.gatlingDamageCoefficient) + " damage") + " each. " +
                 Util("Attack speed adds more punches") + " without shortening the barrage. " +
                 Util("Fly freely with your movement keys while punching") + ". Cooldown starts when the barrage ends.");
 
             R2API.LanguageAPI.Add("LUFFYMOD_LUFFY_UTILITY_ROCKET_NAME", "Gum-Gum Rocket");
             R2API.LanguageAPI.Add(
                 "LUFFYMOD_LUFFY_UTILITY_ROCKET_DESCRIPTION",
-                "Fire both arms up to " + Util(Num(60f) + "m") +
+                "Fire both arms up to " + Util(Num(LuffyStaticValues.rocketRange) + "m") +
                 " to grab terrain or an enemy and " + Util("launch yourself") + " toward it. On impact, deal " +
-                Dmg(Pct(3f) + "-" + Pct(9f) + " damage") + " in an area, depending on your speed. " + Util("Hold to stay attached") + ".");
+                Dmg(Pct(LuffyStaticValues.rocketMinDamageCoefficient) + "-" + Pct(LuffyStaticValues.rocketMaxDamageCoefficient) + " damage") + " in an area, depending on your speed. " + Util("Hold to stay attached") + ".");
 
             R2API.LanguageAPI.Add("LUFFYMOD_LUFFY_SPECIAL_GEAR2_NAME", "Gear Second");
             R2API.LanguageAPI.Add(
                 "LUFFYMOD_LUFFY_SPECIAL_GEAR2_DESCRIPTION",
-                "Instantly pump your blood into overdrive for " + Util(Num(20f) + " seconds") +
-                ", gaining " + Util("+" + Pct(1.25f) + " movement speed") +
-                ", " + Dmg("+" + Pct(1.25f) + " attack speed") + " and " + Dmg("+" + Pct(0.35f) + " damage") + ".");
+                "Instantly pump your blood into overdrive for " + Util(Num(LuffyStaticValues.gear2Duration) + " seconds") +
+                ", gaining " + Util("+" + Pct(LuffyStaticValues.gear2MoveSpeedBonus) + " movement speed") +
+                ", " + Dmg("+" + Pct(LuffyStaticValues.gear2AttackSpeedBonus) + " attack speed") + " and " + Dmg("+" + Pct(LuffyStaticValues.gear2DamageBonus) + " damage") + ".");
 
             // Ultimate slot and skill.
             R2API.LanguageAPI.Add("LUFFYMOD_LUFFY_ULTIMATE_SLOT", "Ultimate");
@@ -87,8 +87,8 @@ namespace LuffyMod.Survivor
                 "<style=cIsUtility>Ultimate.</style> Charges as you " + Dmg("deal") + " and " + Util("take") + " damage; press " +
                 Util("[" + LuffyMod.Modules.LuffyConfig.UltimateKeyName + "]") + " when full. " +
                 "Inflate both arms into giant fists and become " + Util("invincible") + ", leap into the air and pound the aimed area " +
-                Dmg(Num(8f) + " times per second") + " for " + Util(Num(4f) + " seconds") + " (" +
-                Dmg(Pct(4f) + " damage") + " each, 12m area) while giant fists rain down on it.");
+                Dmg(Num(LuffyStaticValues.giantHitsPerSecond) + " times per second") + " for " + Util(Num(LuffyStaticValues.giantBarrageDuration) + " seconds") + " (" +
+                Dmg(Pct(LuffyStaticValues.giantBarrageDamageCoefficient) + " damage") + " each, 12m area) while giant fists rain down on it.");
         }
     }
 }

@@ -69,7 +69,7 @@ namespace LuffyMod.Survivor.Components
                 add = msg.damage / Mathf.Max(1f, body.maxHealth + body.maxShield) * 100f * LuffyConfig.UltimateChargeTaken;
             }
             if (add <= 0f) return;
-            add = Mathf.Min(add, 5f); // cap one hit so a mega nuke can't instantly fill the bar
+            add = Mathf.Min(add, LuffyStaticValues.giantMaxChargePerHit); // cap one hit so a mega nuke can't instantly fill the bar
             bool wasFull = charge >= 1f;
             charge = Mathf.Min(1f, charge + add / 100f);
             if (!wasFull && charge >= 1f) readyTime = Time.unscaledTime;

@@ -9,8 +9,8 @@ namespace LuffyMod.Survivor.SkillStates
 {
     public class Gear2 : BaseSkillState
     {
-        public static float duration = 0.2f;
-        public static float buffDuration = 20f;
+        public static float duration = LuffyStaticValues.gear2ActivationDuration;
+        public static float buffDuration = LuffyStaticValues.gear2Duration;
 
         public override void OnEnter()
         {

@@ -14,16 +14,16 @@ namespace LuffyMod.Survivor.SkillStates
     /// </summary>
     public class GumGumGatling : BaseSkillState
     {
-        public static float duration = 5f;
-        public static float punchesPerSecond = 12f;
-        public static float damageCoefficient = 0.7f;
-        public static float procCoefficient = 0.25f;
-        public static float range = 25f;
+        public static float duration = LuffyStaticValues.gatlingDuration;
+        public static float punchesPerSecond = LuffyStaticValues.gatlingPunchesPerSecond;
+        public static float damageCoefficient = LuffyStaticValues.gatlingDamageCoefficient;
+        public static float procCoefficient = LuffyStaticValues.gatlingProcCoefficient;
+        public static float range = LuffyStaticValues.gatlingRange;
         public static float radius = 1.5f;
         public static float spreadDegrees = 3f;
         public static int maxPunchesPerTick = 8;
-        public static float flySpeed = 5f;
-        public static float flyAcceleration = 45f;
+        public static float flySpeed = LuffyStaticValues.gatlingFlySpeed;
+        public static float flyAcceleration = LuffyStaticValues.gatlingFlyAcceleration;
 
         private float punchStopwatch;
         private Vector3 flyVelocity;

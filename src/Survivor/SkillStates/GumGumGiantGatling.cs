@@ -36,10 +36,10 @@ namespace LuffyMod.Survivor.SkillStates
         {
             base.OnEnter();
 
-            windup = 0.56f;
-            barrage = 4f;
+            windup = LuffyStaticValues.giantWindup;
+            barrage = LuffyStaticValues.giantBarrageDuration;
             total = windup + barrage;
-            hitInterval = 0.125f;
+            hitInterval = 1f / LuffyStaticValues.giantHitsPerSecond;
 
             sound = LuffyAudio.Play("giantgatling", characterBody ? characterBody.corePosition : transform.position);
 
@@ -139,7 +139,7 @@ namespace LuffyMod.Survivor.SkillStates
             if (isAuthority && characterMotor)
             {
                 // A climb during the wind-up, hovering during the barrage.
-                float climb = fixedAge < windup ? 6f / windup : 0f;
+                float climb = fixedAge < windup ? LuffyStaticValues.giantRiseHeight / windup : 0f;
                 characterMotor.velocity = Vector3.up * climb;
                 characterMotor.moveDirection = Vector3.zero;
                 if (climb > 0f)
@@ -188,7 +188,7 @@ namespace LuffyMod.Survivor.SkillStates
             Ray aim = GetAimRay();
             dir = aim.direction;
 
-            float searchDistance = 40f;
+            float searchDistance = LuffyStaticValues.giantReach;
             float hitDistance = searchDistance * 0.75f;
 
             // RaycastNonAlloc returns hits in no particular order, so take
@@ -226,7 +226,7 @@ namespace LuffyMod.Survivor.SkillStates
         {
             Vector3 dir;
             Vector3 impact = ImpactPoint(out dir);
-            const float splash = 12f;
+            const float splash = LuffyStaticValues.giantBarrageRadius;
 
             Vector3 side = Vector3.Cross(Vector3.up, dir);
             if (side.sqrMagnitude < 0.0001f)
@@ -299,12 +299,12 @@ namespace LuffyMod.Survivor.SkillStates
                 position = impact,
                 radius = splash,
                 falloffModel = BlastAttack.FalloffModel.None,
-                baseDamage = 4f * damageStat,
+                baseDamage = LuffyStaticValues.giantBarrageDamageCoefficient * damageStat,
                 baseForce = 500f,
                 bonusForce = dir * 300f,
                 crit = RollCrit(),
                 damageType = DamageTypeCombo.GenericSpecial,
-                procCoefficient = 0.5f
+                procCoefficient = LuffyStaticValues.giantBarrageProcCoefficient
             }.Fire();
         }
 

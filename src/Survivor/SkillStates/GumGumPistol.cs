@@ -15,11 +15,11 @@ namespace LuffyMod.Survivor.SkillStates
     {
         static int punchCounter;
 
-        public static float firePercent = 0.3f;
-        public static float range = 30f;
-        public static float radius = 1.2f;
+        public static float firePercent = LuffyStaticValues.pistolFirePercent;
+        public static float range = LuffyStaticValues.pistolRange;
+        public static float radius = LuffyStaticValues.pistolRadius;
 
-        public static float procCoefficient = 1f;
+        public static float procCoefficient = LuffyStaticValues.pistolProcCoefficient;
         public static float force = 600f;
 
         int step;
@@ -49,7 +49,7 @@ namespace LuffyMod.Survivor.SkillStates
             float speed = Mathf.Max(0.1f, attackSpeedStat);
             duration = LuffyConfig.PistolBaseDuration / speed;
             // the swing itself is capped so a long base duration does not slow the punch down
-            swingDuration = Mathf.Min(duration, 0.55f / speed);
+            swingDuration = Mathf.Min(duration, LuffyStaticValues.pistolSwingDuration / speed);
             fireTime = firePercent * swingDuration;
 
             damageCoefficient = LuffyConfig.PistolDamageCoefficient;

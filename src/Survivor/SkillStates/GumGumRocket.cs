@@ -8,21 +8,21 @@ using UnityEngine;
 
 namespace LuffyMod.Survivor.SkillStates
 {
-    // Secondary skill, Gum-Gum Rocket: fire both arms, stick to what they hit, and get pulled
+    // Utility skill, Gum-Gum Rocket: fire both arms, stick to what they hit, and get pulled
     // along. Reaching the target or slamming into a wall deals the rocket's damage around
     // the point of impact; letting go of the key, losing the target or holding too long
     // just releases the grip.
     public class GumGumRocket : BaseSkillState
     {
-        public static float maxRange = 60f;
+        public static float maxRange = LuffyStaticValues.rocketRange;
         public static float grabRadius = 0.6f;
 
-        public static float minImpactSpeed = 12f;
-        public static float fullDamageSpeed = 55f;
-        public static float minDamageCoefficient = 3f;
-        public static float maxDamageCoefficient = 9f;
-        public static float blastRadius = 6f;
-        public static float maxGripDuration = 4f;
+        public static float minImpactSpeed = LuffyStaticValues.rocketMinImpactSpeed;
+        public static float fullDamageSpeed = LuffyStaticValues.rocketFullDamageSpeed;
+        public static float minDamageCoefficient = LuffyStaticValues.rocketMinDamageCoefficient;
+        public static float maxDamageCoefficient = LuffyStaticValues.rocketMaxDamageCoefficient;
+        public static float blastRadius = LuffyStaticValues.rocketBlastRadius;
+        public static float maxGripDuration = LuffyStaticValues.rocketMaxGripDuration;
 
         // the shot whiffing: don't let the state outlive what the model shows
         public static float missDuration = 0.35f;
@@ -189,7 +189,7 @@ namespace LuffyMod.Survivor.SkillStates
                 return;
             }
 
-            float acceleration = LuffyAssets.grappleAcceleration * 1.6f;
+            float acceleration = LuffyAssets.grappleAcceleration * LuffyStaticValues.rocketPullMultiplier;
             if (distance > lastDistance)
                 acceleration *= LuffyAssets.grappleEscapeForceMultiplier;
             lastDistance = distance;
@@ -201,7 +201,7 @@ namespace LuffyMod.Survivor.SkillStates
             Vector3 look = aimRay.direction;
             float ramp = LuffyAssets.grappleLookRampUpCurve.Evaluate(Mathf.Clamp01(gripStopwatch / LuffyAssets.grappleLookRampUpDuration));
             float towardness = Util.Remap(Vector3.Dot(look, hookDirection), -1f, 1f, 1f, 0f);
-            pull += look * (LuffyAssets.grappleLookAcceleration * 0.5f * ramp * towardness);
+            pull += look * (LuffyAssets.grappleLookAcceleration * LuffyStaticValues.rocketSteerMultiplier * ramp * towardness);
 
             pull += characterMotor.moveDirection * LuffyAssets.grappleMoveAcceleration;
 
@@ -222,7 +222,7 @@ namespace LuffyMod.Survivor.SkillStates
             inheritedVelocity += castDir * LuffyAssets.grappleInitialLookImpulse;
             inheritedVelocity += characterMotor.moveDirection * LuffyAssets.grappleInitialMoveImpulse;
             if (towardHook.sqrMagnitude > 0.01f)
-                inheritedVelocity += towardHook.normalized * 8f;
+                inheritedVelocity += towardHook.normalized * LuffyStaticValues.rocketInitialPull;
             characterMotor.velocity = inheritedVelocity;
 
             string targetName = grabbedEnemy && targetHurtBox && targetHurtBox.healthComponent && targetHurtBox.healthComponent.body ? targetHurtBox.healthComponent.body.name : "terrain";
