@@ -280,10 +280,10 @@ namespace LuffyMod.Survivor
             characterModel.baseRendererInfos = BuildRendererInfos(model);
             characterModel.itemDisplayRuleSet = EmptyItemDisplays();
 
-            Transform body2 = FindDeep(model.transform, "pre_body") ?? FindDeep(model.transform, "body") ?? FindDeep(model.transform, "LuffyBody");
-            if (body2)
+            Transform bodyMesh = FindDeep(model.transform, "pre_body") ?? FindDeep(model.transform, "body") ?? FindDeep(model.transform, "LuffyBody");
+            if (bodyMesh)
             {
-                characterModel.mainSkinnedMeshRenderer = body2.GetComponent<SkinnedMeshRenderer>();
+                characterModel.mainSkinnedMeshRenderer = bodyMesh.GetComponent<SkinnedMeshRenderer>();
             }
 
             return characterModel;

@@ -61,10 +61,10 @@ namespace LuffyMod.Survivor
         }
 
         private static void AddIfPresent(GameObject model, CharacterModel cm, string marker, string name,
-            string token, string[] partsShown, Color a, Color b, Color c, UnlockableDef unlock = null)
+            string token, string[] partsShown, Color top, Color bottom, Color accent, UnlockableDef unlock = null)
         {
             if (FindDeep(model.transform, marker) == null) return; // mesh not in the bundle
-            Sprite icon = SkinIcon(a, b, c);
+            Sprite icon = SkinIcon(top, bottom, accent);
             // The skin's own icon becomes its unlock icon when the unlock has none.
             if (unlock != null && !unlock.achievementIcon) unlock.achievementIcon = icon;
             skins.Add(CreateSkin(name, "LUFFYMOD_LUFFY_" + token, icon, model,

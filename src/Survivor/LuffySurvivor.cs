@@ -327,8 +327,8 @@ namespace LuffyMod.Survivor
         {
             if (!LuffyAssets.loaderMaster) return;
             masterPrefab = LuffyAssets.loaderMaster.InstantiateClone(MASTER_NAME, true);
-            CharacterMaster mb = masterPrefab.GetComponent<CharacterMaster>();
-            if (mb) mb.bodyPrefab = bodyPrefab;
+            CharacterMaster master = masterPrefab.GetComponent<CharacterMaster>();
+            if (master) master.bodyPrefab = bodyPrefab;
             ContentPacks.masterPrefabs.Add(masterPrefab);
         }
     }

@@ -121,7 +121,7 @@ namespace LuffyMod.Survivor.Components
         private static bool headChainWarned;
         private Quaternion neckIdle;
         private Quaternion headIdle;
-        private const float AfroNeckSteady = 0.75f;
+        private const float GhostShrinkScale = 0.75f;
         /// <summary>
         /// Seconds after the last Drive during which Release keeps a side shown at rest length
         /// instead of hiding it.
@@ -407,25 +407,25 @@ namespace LuffyMod.Survivor.Components
 
             var spall = FindDeep(transform, p + "_arm_spall_joint");
             var spine = FindDeep(transform, "spine2_joint");
-            int ss = spall ? Array.IndexOf(bones, spall) : -1;
-            int spn = spine ? Array.IndexOf(bones, spine) : -1;
+            int spallIndex = spall ? Array.IndexOf(bones, spall) : -1;
+            int spineIndex = spine ? Array.IndexOf(bones, spine) : -1;
             // The spall correction is set up only when both spall and spine2 are bones of this
             // sleeve mesh with bind poses.
-            if (ss >= 0 && spn >= 0 && ss < binds.Length && spn < binds.Length)
+            if (spallIndex >= 0 && spineIndex >= 0 && spallIndex < binds.Length && spineIndex < binds.Length)
             {
                 s.spall = spall;
                 s.spine = spine;
-                s.spallFromSpine = binds[spn] * binds[ss].inverse;
+                s.spallFromSpine = binds[spineIndex] * binds[spallIndex].inverse;
             }
 
             // Anchor the sleeve's base to the torso rather than to the shoulder joint.
-            int arm1 = Array.IndexOf(bones, s.joints[0]);
+            int arm1Index = Array.IndexOf(bones, s.joints[0]);
             // Column 3 of the product is the first sleeve joint's bind position in spine2's local
             // space; Socket turns it back into a world point each frame.
-            if (spn >= 0 && arm1 >= 0 && spn < binds.Length && arm1 < binds.Length)
+            if (spineIndex >= 0 && arm1Index >= 0 && spineIndex < binds.Length && arm1Index < binds.Length)
             {
                 s.spine = spine;
-                s.arm1FromSpine = (Vector3)(binds[spn] * binds[arm1].inverse).GetColumn(3);
+                s.arm1FromSpine = (Vector3)(binds[spineIndex] * binds[arm1Index].inverse).GetColumn(3);
                 s.hasArm1FromSpine = true;
             }
 
@@ -497,10 +497,10 @@ namespace LuffyMod.Survivor.Components
             var dir = d / dist;
 
             var t = s.stretchMesh.transform;
-            var base_ = t.rotation;
+            var meshRotation = t.rotation;
             // The bind direction is in mesh space; the renderer's current rotation carries it into
             // world space.
-            var axis = base_ * s.bindDir;
+            var axis = meshRotation * s.bindDir;
             var delta = Quaternion.FromToRotation(axis, dir);
 
             // The rest length in world units, scaled by the mesh transform's x scale only.
@@ -516,7 +516,7 @@ namespace LuffyMod.Survivor.Components
                 // Joint i sits at i/9 of the span, so joint 0 is on a and joint 9 is at the span's
                 // end.
                 j.position = a + dir * (span * i / 9f);
-                j.rotation = delta * base_ * s.bindRot[i];
+                j.rotation = delta * meshRotation * s.bindRot[i];
                 // Scale is reset to one on every joint, so the stretch comes from joint spacing
                 // alone.
                 j.localScale = Vector3.one;
@@ -667,10 +667,10 @@ namespace LuffyMod.Survivor.Components
                     return;
                 }
                 if (drift != Vector3.zero) transform.position += drift * Time.deltaTime;
-                // Shrinking lerps the scale from full size to AfroNeckSteady (0.75) times
+                // Shrinking lerps the scale from full size to GhostShrinkScale (0.75) times
                 // startScale over the life, so at half life it is 0.875.
                 if (shrink)
-                    transform.localScale = Mathf.Lerp(1f, AfroNeckSteady, age / life) * startScale;
+                    transform.localScale = Mathf.Lerp(1f, GhostShrinkScale, age / life) * startScale;
             }
 
             private void OnDestroy()
@@ -1022,12 +1022,12 @@ namespace LuffyMod.Survivor.Components
             if (dist < 1e-3f) return;
             var dir = d / dist;
 
-            var t2 = g.mesh.transform;
-            var base_ = t2.rotation;
-            var axis = base_ * g.bindDir;
+            var meshTransform = g.mesh.transform;
+            var meshRotation = meshTransform.rotation;
+            var axis = meshRotation * g.bindDir;
             var delta = Quaternion.FromToRotation(axis, dir);
 
-            float bone = g.bindLen * t2.lossyScale.x;
+            float bone = g.bindLen * meshTransform.lossyScale.x;
             // The span blends between the rest length and the target distance, never falling below
             // rest length.
             float span = Mathf.Lerp(bone, Mathf.Max(bone, dist), b);
@@ -1037,7 +1037,7 @@ namespace LuffyMod.Survivor.Components
                 var before = j.rotation;
                 // Joint i sits at i/5 of the span, so joint 5 is at its end.
                 j.position = shoulder + dir * (span * i / 5f);
-                var full = delta * base_ * g.bindRot[i];
+                var full = delta * meshRotation * g.bindRot[i];
                 // The two joints nearest the shoulder follow the aim only partly.
                 float w = i == 1 ? 0.6f : i == 0 ? 0.25f : 1f;
                 // Rotations blend from the animated pose toward the aimed one, with weights 0.25
