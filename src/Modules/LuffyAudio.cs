@@ -167,8 +167,7 @@ namespace LuffyMod.Modules
                 Send("play " + alias + " from 0");
             });
 
-            var result = new Voice { clip = clip, index = index, generation = generation, valid = true, volume = volume };
-            return result;
+            return new Voice { clip = clip, index = index, generation = generation, valid = true, volume = volume };
         }
 
         // Fades a playback down smoothly and stops it (used when a state ends mid-sound, so

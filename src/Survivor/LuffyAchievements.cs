@@ -53,8 +53,8 @@ namespace LuffyMod.Survivor
             // Monsoon or any harder rung (scalingValue 3 and up) counts,
             // as do Eclipse 1-8 and the Inferno difficulty.
             bool monsoonOrBeyond = diff.countsAsHardMode && diff.scalingValue >= 3f;
-            bool eclipse = (int)index >= (int)DifficultyIndex.Eclipse1
-                        && (int)index <= (int)DifficultyIndex.Eclipse8;
+            bool eclipse = index >= DifficultyIndex.Eclipse1
+                        && index <= DifficultyIndex.Eclipse8;
 
             if (monsoonOrBeyond || eclipse || diff.nameToken == "INFERNO_NAME")
                 Grant();

@@ -12,7 +12,6 @@ namespace UnityEngine
     public struct LayerMask
     {
         public int value;
-        public int mask => value;
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
     }

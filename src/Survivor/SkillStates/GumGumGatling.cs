@@ -204,7 +204,7 @@ namespace LuffyMod.Survivor.SkillStates
                     {
                         if (arm)
                             arm.SetTarget(hit.point);
-                        return BulletAttack.defaultHitCallback.Invoke(attack, ref hit);
+                        return BulletAttack.defaultHitCallback(attack, ref hit);
                     }
                 }.Fire();
             }

@@ -194,7 +194,7 @@ namespace LuffyMod.Survivor.SkillStates
             // RaycastNonAlloc returns hits in no particular order, so take
             // the nearest one that isn't ourselves or an ally.
             int count = Physics.RaycastNonAlloc(aim, aimHits, searchDistance,
-                LayerIndex.CommonMasks.bullet.mask, QueryTriggerInteraction.Ignore);
+                LayerIndex.CommonMasks.bullet.value, QueryTriggerInteraction.Ignore);
 
             for (int i = 0; i < count; i++)
             {

@@ -6,6 +6,7 @@ using LuffyMod.Survivor.Components;
 using RoR2;
 using RoR2.Skills;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace LuffyMod.Survivor.SkillStates
 {
@@ -265,13 +266,13 @@ namespace LuffyMod.Survivor.SkillStates
             return InterruptPriority.Skill;
         }
 
-        public override void OnSerialize(global::UnityEngine.Networking.NetworkWriter writer)
+        public override void OnSerialize(NetworkWriter writer)
         {
             base.OnSerialize(writer);
             writer.Write((byte)step);
         }
 
-        public override void OnDeserialize(global::UnityEngine.Networking.NetworkReader reader)
+        public override void OnDeserialize(NetworkReader reader)
         {
             base.OnDeserialize(reader);
             step = reader.ReadByte();

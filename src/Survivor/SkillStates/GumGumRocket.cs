@@ -5,6 +5,7 @@ using LuffyMod.Modules;
 using LuffyMod.Survivor.Components;
 using RoR2;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace LuffyMod.Survivor.SkillStates
 {
@@ -128,8 +129,8 @@ namespace LuffyMod.Survivor.SkillStates
         }
 
         Vector3 AimOrigin => characterBody ? characterBody.aimOrigin : transform.position;
-        LuffyMod.Survivor.Components.StretchArm leftArm;
-        LuffyMod.Survivor.Components.StretchArm rightArm;
+        StretchArm leftArm;
+        StretchArm rightArm;
 
         public override void FixedUpdate()
         {
@@ -308,7 +309,7 @@ namespace LuffyMod.Survivor.SkillStates
             return InterruptPriority.PrioritySkill;
         }
 
-        public override void OnSerialize(global::UnityEngine.Networking.NetworkWriter writer)
+        public override void OnSerialize(NetworkWriter writer)
         {
             base.OnSerialize(writer);
             writer.Write(hasTarget);
@@ -317,7 +318,7 @@ namespace LuffyMod.Survivor.SkillStates
             if (grabbedEnemy) HurtBoxReference.FromHurtBox(targetHurtBox).Write(writer);
         }
 
-        public override void OnDeserialize(global::UnityEngine.Networking.NetworkReader reader)
+        public override void OnDeserialize(NetworkReader reader)
         {
             base.OnDeserialize(reader);
             hasTarget = reader.ReadBoolean();

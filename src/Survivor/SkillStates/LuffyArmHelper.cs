@@ -15,7 +15,7 @@ namespace LuffyMod.Survivor.SkillStates
         internal static Transform FindHand(ChildLocator locator, bool right)
         {
             if (!locator) return null;
-            string[] names = right ? LuffyArmHelper.rightHandNames : LuffyArmHelper.leftHandNames;
+            string[] names = right ? rightHandNames : leftHandNames;
             for (int i = 0; i < names.Length; i++)
             {
                 Transform found = locator.FindChild(names[i]);
@@ -32,8 +32,7 @@ namespace LuffyMod.Survivor.SkillStates
         // Where the visual arm ends: the first world hit along the ray, else the ray's full range.
         internal static Vector3 VisualEndPoint(Ray aimRay, float range)
         {
-            LayerIndex world = LayerIndex.world;
-            if (Physics.Raycast(aimRay, out RaycastHit hit, range, (int)world.mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(aimRay, out RaycastHit hit, range, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 return hit.point;
             return aimRay.GetPoint(range);
         }
@@ -45,7 +44,7 @@ namespace LuffyMod.Survivor.SkillStates
             Vector3 source = body ? body.corePosition : end;
             StretchArm arm = StretchArm.Create(hand, source, end, extend, hold, retract,
                 InGear2(body), false);
-            if (arm & flurry) arm.afterimages = true;
+            if (arm && flurry) arm.afterimages = true;
             return arm;
         }
     }
