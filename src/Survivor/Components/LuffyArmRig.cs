@@ -425,7 +425,7 @@ namespace LuffyMod.Survivor.Components
             if (spineIndex >= 0 && arm1Index >= 0 && spineIndex < binds.Length && arm1Index < binds.Length)
             {
                 s.spine = spine;
-                s.arm1FromSpine = (Vector3)(binds[spineIndex] * binds[arm1Index].inverse).GetColumn(3);
+                s.arm1FromSpine = (binds[spineIndex] * binds[arm1Index].inverse).GetColumn(3);
                 s.hasArm1FromSpine = true;
             }
 
